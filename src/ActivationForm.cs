@@ -97,7 +97,7 @@ namespace StorageHealthMonitor
                 Level = trial ? (lic.DaysLeft <= 3 ? Level.Warning : Level.Info) : licensed ? Level.Good : Level.Warning,
                 Title = trial ? "Free trial" : licensed ? "Activated" : Licensing.TrialEnded ? "Free trial ended" : "Not activated",
                 Text = (licensed ? Licensing.StatusText
-                                 : Licensing.StatusText + ((Licensing.Status == LicenseStatus.None || Licensing.Status == LicenseStatus.Invalid) ? " Enter your license key to start." : "")),
+                                 : Licensing.StatusText + ((Licensing.Status == LicenseStatus.Missing || Licensing.Status == LicenseStatus.Invalid) ? " Enter your license key to start." : "")),
                 Margin = new Padding(0, 0, 0, Ui.S(16))
             });
 

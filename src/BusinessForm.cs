@@ -310,7 +310,7 @@ namespace StorageHealthMonitor
 
             cbLevel = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = S(320) };
             cbLevel.Items.AddRange(new object[] { "Moderate and high risk, and other warnings", "Only high risk and other problems" });
-            cbLevel.SelectedIndex = cfg.MinimumLevel >= Level.Alert ? 1 : 0;
+            cbLevel.SelectedIndex = cfg.MinimumLevel >= Level.Critical ? 1 : 0;
             Row(t, "Send:", cbLevel);
 
             cAllClear = new CheckBox { Text = "Also send \"back to normal\" messages", AutoSize = true, Checked = cfg.SendAllClear };
@@ -585,7 +585,7 @@ namespace StorageHealthMonitor
             cfg.EventLog = cEventLog.Checked;
             // Index 1 stores Alert. Anything else, including no selection, stores Watch. Loading
             // in AlertsPage maps any level at or above Alert back to index 1.
-            cfg.MinimumLevel = cbLevel.SelectedIndex == 1 ? Level.Alert : Level.Watch;
+            cfg.MinimumLevel = cbLevel.SelectedIndex == 1 ? Level.Critical : Level.Warning;
             cfg.SendAllClear = cAllClear.Checked;
             cfg.IncludeUserName = cUserName.Checked;
             cfg.WeeklySummary = cSummary.Checked;

@@ -934,7 +934,7 @@ namespace StorageHealthMonitor
                     + " " + Assessment.When(d.Trend.Episode) + " without matching writes");
             // The monitor's risk rating is added only when no falling health was found, so the
             // same concern is not given twice.
-            if (d.Risk != null && d.Risk.Level >= RiskLevel.Caution && history.Count == 0)
+            if (d.Risk != null && d.Risk.Level >= Level.Warning && history.Count == 0)
                 history.Add("the monitor rated its data-loss risk " + d.Risk.Label.ToLowerInvariant() + " before the test ("
                     + d.Risk.Summary + ")");
             if (d.Nvme != null && d.Nvme.MediaErrors > 0)

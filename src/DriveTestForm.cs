@@ -171,7 +171,7 @@ namespace StorageHealthMonitor
             {
                 lastTest = Add(new NoteBox
                 {
-                    Level = d.LastTest.Verdict == TestVerdict.Replace ? Level.Critical : Level.Ok,
+                    Level = d.LastTest.Verdict == TestVerdict.Replace ? Level.Critical : Level.Good,
                     Margin = new Padding(0, 0, 0, Ui.S(10)),
                     Title = "Last tested " + d.LastTest.Time.ToString("d MMMM yyyy, HH:mm", CultureInfo.InvariantCulture),
                     Text = d.LastTest.Headline + "." + (d.LastTest.Parts.Length > 0 ? " It ran: " + d.LastTest.Parts + "." : "")
@@ -445,13 +445,13 @@ namespace StorageHealthMonitor
             stopping = false;
             foreach (var c in cards)
                 if (c.State == StepState.Running || c.State == StepState.Waiting)
-                    c.SetState(result.Verdict == TestVerdict.None ? StepState.Neutral : StepState.Done);
+                    c.SetState(result.Verdict == TestVerdict.Incomplete ? StepState.Unfinished : StepState.Done);
 
             // Each verdict maps to a level: Replace to Critical, KeepNotOnly to Warning, Keep to
             // Ok, and any other verdict to Info.
             this.result.Level = result.Verdict == TestVerdict.Replace ? Level.Critical
                 : result.Verdict == TestVerdict.KeepNotOnly ? Level.Warning
-                : result.Verdict == TestVerdict.Keep ? Level.Ok : Level.Info;
+                : result.Verdict == TestVerdict.Keep ? Level.Good : Level.Info;
             this.result.Title = result.Headline;
             this.result.Text = result.Advice
                 + "\r\n\r\nWhat the test found:\r\n•  " + string.Join("\r\n•  ", result.Steps.ToArray())

@@ -163,7 +163,7 @@ namespace StorageHealthMonitor
                         (damaged ? " on damaged or hard-to-read areas" : " on areas that are slow to read") + " of " + g.Key +
                         (near > 0 ? ", and " + Protection.Plural(near, "is", "are") + " right next to them" : "")
                     : Protection.Plural(near, "file is", "files are") + " right next to damaged areas of " + g.Key;
-                alerts.Add(new AlertRecord { Time = DateTime.Now, Level = damaged ? StorageHealthMonitor.Level.Danger : StorageHealthMonitor.Level.Warning,
+                alerts.Add(new AlertRecord { Time = DateTime.Now, Level = damaged ? StorageHealthMonitor.Level.Critical : StorageHealthMonitor.Level.Warning,
                     Drive = g.Key, Title = "Files at risk found", Message = text + ". " + action });
             }
             return alerts;

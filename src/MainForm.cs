@@ -131,7 +131,7 @@ namespace StorageHealthMonitor
         private void Build()
         {
             Text = "Keepwell" + (Licensing.IsTrial ? " (free trial)"
-                : Licensing.Edition == Edition.Free ? "" : " " + Licensing.EditionName);
+                : Licensing.Edition == Edition.None ? "" : " " + Licensing.EditionName);
             Icon = AppIcons.App;
             Font = Ui.Body;
             // Autoscaling is off because sizes are already scaled by hand through S(); letting
@@ -177,7 +177,7 @@ namespace StorageHealthMonitor
 
         private void BuildNav()
         {
-            nav = new NavRail { Dock = DockStyle.Left, Width = S(248), Edition = Licensing.Edition == Edition.Free ? "" : Licensing.EditionName };
+            nav = new NavRail { Dock = DockStyle.Left, Width = S(248), Edition = Licensing.Edition == Edition.None ? "" : Licensing.EditionName };
             nav.Items.Add(new NavItem { Key = "overview", Text = "Overview", Glyph = "\uE80F" });   // Home
             nav.Items.Add(new NavItem { Key = "drives", Text = "Drives", Glyph = "\uEDA2" });      // HardDrive
             nav.Items.Add(new NavItem { Key = "protection", Text = "File protection", Glyph = "\uE8A6" }); // OurBeaches

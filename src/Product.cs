@@ -113,7 +113,7 @@ namespace StorageHealthMonitor
                 Margin = new Padding(0, 0, 0, Ui.S(8)) });
             // With no edition at all, the sentence naming the current edition is left out.
             panel.Controls.Add(new Label {
-                Text = (Licensing.Edition == LicenseEdition.None ? "" : "This computer has the " + Licensing.EditionName + " edition. ") +
+                Text = (Licensing.Edition == Edition.None ? "" : "This computer has the " + Licensing.EditionName + " edition. ") +
                        "Keepwell Business is for offices and IT. It has everything in Home, and adds:",
                 Font = Ui.Body, ForeColor = Ui.Secondary, BackColor = Color.White, Margin = new Padding(0, 0, 0, Ui.S(12)) });
             // Builds the same bullet text as the Editions helper, which is private; keep the two

@@ -75,7 +75,7 @@ namespace StorageHealthMonitor
 
                     // A license that loaded but isn't valid is refreshed; a missing file isn't,
                     // since there is nothing to refresh.
-                    if (Licensing.Load() != LicenseStatus.Valid && Licensing.Status != LicenseStatus.MissingFile) Licensing.Refresh(true);
+                    if (Licensing.Load() != LicenseStatus.Valid && Licensing.Status != LicenseStatus.Missing) Licensing.Refresh(true);
                     if (!Licensing.Licensed)
                     {
                         using (var setup = new SetupForm(SetupMode.FirstRun) { ShowInTaskbar = true })

@@ -222,9 +222,9 @@ namespace StorageHealthMonitor
                     list.Add(new Sensor { Group = fan ? "Fan" : "Temperature", Name = name,
                         Reading = Wmi.Double(s, "CurrentReading"), Unit = fan ? "RPM" : (units == 2 ? "°C" : ""),
                         State = state, Source = "HP BIOS",
-                        Level = state == "Normal" ? Level.Ok
+                        Level = state == "Normal" ? Level.Good
                               : state == "Stalled" || state.IndexOf("Critical", StringComparison.OrdinalIgnoreCase) >= 0
-                                || state.IndexOf("Fail", StringComparison.OrdinalIgnoreCase) >= 0 ? Level.Problem : Level.Warning });
+                                || state.IndexOf("Fail", StringComparison.OrdinalIgnoreCase) >= 0 ? Level.Critical : Level.Warning });
                 }
             }
             foreach (var o in Wmi.Query(@"root\cimv2",

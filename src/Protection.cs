@@ -99,7 +99,7 @@ namespace StorageHealthMonitor
         // judgement (Warning and above) or a bad area that isn't just slow.
         public static Level TroubleOf(DriveSnapshot d)
         {
-            Level level = d.Risk != null && d.Risk.Level >= Level.Warning ? d.Risk.Level : Level.Healthy;
+            Level level = d.Risk != null && d.Risk.Level >= Level.Warning ? d.Risk.Level : Level.Good;
             // A bad area that is only slow doesn't raise the level; any other bad area raises at
             // least to Warning.
             if (level < Level.Warning && d.BadAreas.Any(a => !a.IsSlow)) level = Level.Warning;

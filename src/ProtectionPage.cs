@@ -287,7 +287,7 @@ namespace StorageHealthMonitor
             copyCard.SetAbout(about, Ui.Secondary);
             copyCard.SetStatus(state.LastComplete == DateTime.MinValue ? "Not made yet"
                 : badState ? "Not up to date" : state.LastProblems > 0 ? "Some files missing" : "Up to date",
-                badState || state.LastProblems > 0 ? Level.Warning : Level.Ok);
+                badState || state.LastProblems > 0 ? Level.Warning : Level.Good);
         }
 
         /// <summary>When the next copy runs on its own, in plain words for step one.</summary>
@@ -314,7 +314,7 @@ namespace StorageHealthMonitor
 
             foldersCard.SetState(list.Count > 0 ? StepState.Done : StepState.Idle);
             foldersCard.SetStatus(list.Count > 0 ? Protection.Plural(list.Count, "folder", "folders") : "None chosen yet",
-                list.Count > 0 ? Level.Ok : Level.Warning);
+                list.Count > 0 ? Level.Good : Level.Warning);
             // The folders people usually want — shown as a one-click option until they're all on the list.
             var missing = Protection.UsualFolders().Where(u => !list.Any(f => Covers(f, u))).ToList();
             btnAddUsual.Visible = missing.Count > 0;
@@ -409,7 +409,7 @@ namespace StorageHealthMonitor
             lblWhere.Text = dest;
             lblWhereDetail.ForeColor = good ? Ui.Secondary : Theme.Fg(Level.Warning);
             whereCard.SetState(good ? StepState.Done : StepState.Idle);
-            whereCard.SetStatus(ProtectionService.DriveName(dest) + (good ? "" : ": needs attention"), good ? Level.Ok : Level.Warning);
+            whereCard.SetStatus(ProtectionService.DriveName(dest) + (good ? "" : ": needs attention"), good ? Level.Good : Level.Warning);
         }
 
         private void RefreshRisk(ProtectionState state)
@@ -467,7 +467,7 @@ namespace StorageHealthMonitor
             {
                 riskCard.SetState(StepState.Idle);
                 riskCard.SetStatus(service.Moving ? "Moving..." : all.Count == 0 ? "None found" : atRisk > 0 ? Protection.Plural(atRisk, "not safe yet", "not safe yet") : "All safe",
-                    service.Moving ? Level.Info : all.Count == 0 || atRisk == 0 ? Level.Ok : Level.Critical);
+                    service.Moving ? Level.Info : all.Count == 0 || atRisk == 0 ? Level.Good : Level.Critical);
             }
             btnCopyRisk.Visible = copyable.Count > 0;
             btnCopyRisk.Enabled = atRisk > 0 && rescue == null;

@@ -18,9 +18,9 @@ namespace StorageHealthMonitor
             Line(sb, "Windows", snap.OperatingSystem);
             Line(sb, "Checked", Fmt.Stamp(snap.Time) + (snap.Elevated ? "  (administrator: full checks)" : "  (not administrator: some checks skipped)"));
             Line(sb, "Overall", Levels.Label(snap.Overall));
-            // Only drives at ShowSigns or above are listed; drives with no Risk are left out of
+            // Only drives at Warning or above are listed; drives with no Risk are left out of
             // the summary.
-            var at = snap.Drives.Where(d => d.Risk != null && d.Risk.Level >= Level.ShowSigns).ToList();
+            var at = snap.Drives.Where(d => d.Risk != null && d.Risk.Level >= Level.Warning).ToList();
             Line(sb, "Data-loss risk", at.Count == 0 ? "no drive shows a raised risk"
                 : string.Join(", ", at.Select(d => d.ShortName + " " + d.Risk.Label.ToLowerInvariant()).ToArray()));
             foreach (Finding f in snap.General)
@@ -99,7 +99,7 @@ namespace StorageHealthMonitor
                         sb.AppendLine(string.Format(CultureInfo.InvariantCulture,
                             "  {0,3}  {1,-34} {2,4} {3,4} {4,4}  {5}{6}",
                             a.Id, a.Name, a.Current, a.Worst, a.Threshold.HasValue ? a.Threshold.Value.ToString(CultureInfo.InvariantCulture) : "-",
-                            a.Raw, a.Status == Level.OK ? "" : "  <" + Levels.Label(a.Status) + ">"));
+                            a.Raw, a.Status == Level.Good ? "" : "  <" + Levels.Label(a.Status) + ">"));
                 }
                 if (d.Volumes.Count > 0)
                 {

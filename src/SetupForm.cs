@@ -324,7 +324,7 @@ namespace StorageHealthMonitor
                 Text = Licensing.StatusText + " Your settings, drive history and file copies are all kept.",
                 Margin = new Padding(0, 0, 0, Ui.S(16))
             });
-            else if (Licensing.Status != LicenseStatus.NotSet && !Licensing.Licensed)
+            else if (Licensing.Status != LicenseStatus.Missing && !Licensing.Licensed)
                 Add(new NoteBox { Level = Level.Warning, Text = Licensing.StatusText, Margin = new Padding(0, 0, 0, Ui.S(16)) });
 
             Para("Keepwell watches the health of every drive in this computer, keeps a copy of your important files, and warns you, by notification and by email, before you lose data. Let's set it up.");

@@ -8,7 +8,6 @@ namespace StorageHealthMonitor
     // logs, sensors, the reliability counters Windows keeps, volumes and storage events, and
     // the assessments drawn from them.
 
-    public enum Level { Good, Info, Warning, Bad }
 
     /// <summary>
     /// Maps each level to the wording shown to the user; any value past Warning falls through to
@@ -28,7 +27,7 @@ namespace StorageHealthMonitor
         }
 
         /// <summary>
-        /// Relies on the enum order Good &lt; Info &lt; Warning &lt; Bad, so a new level must be
+        /// Relies on the enum order Good &lt; Info &lt; Warning &lt; Critical, so a new level must be
         /// placed by severity. An empty sequence gives Good.
         /// </summary>
         public static Level Worst(IEnumerable<Finding> findings)

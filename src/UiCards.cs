@@ -89,7 +89,7 @@ namespace StorageHealthMonitor
             // The ring takes the data-loss risk colour only when that risk is Watch or worse and
             // ranks above the health tier, so a poor risk verdict can darken a healthy ring but
             // never lighten it. This relies on Level values being ordered by severity.
-            Level risk = d.Risk != null && d.Risk.Level >= Level.Watch && d.Risk.Level > healthTier ? d.Risk.Level : healthTier;
+            Level risk = d.Risk != null && d.Risk.Level >= Level.Warning && d.Risk.Level > healthTier ? d.Risk.Level : healthTier;
             int ring = Ui.S(84);
             int ringTop = Ui.S(72);
             float th = Ui.S(7);
@@ -116,9 +116,9 @@ namespace StorageHealthMonitor
             int row = Ui.S(27);
             // A status dot and tinted value appear only at Watch or worse. Otherwise the value is
             // plain text.
-            Fact(g, gridLeft, top, gridWidth, "Data-loss risk", d.Risk == null ? "–" : d.Risk.Label, d.Risk != null && d.Risk.Level >= Level.Watch ? (Level?)d.Risk.Level : null);
+            Fact(g, gridLeft, top, gridWidth, "Data-loss risk", d.Risk == null ? "–" : d.Risk.Label, d.Risk != null && d.Risk.Level >= Level.Warning ? (Level?)d.Risk.Level : null);
             Fact(g, gridLeft, top + row, gridWidth, "Life expectancy", d.Life == null ? "–" : d.Life.Value,
-                d.Life != null && d.Life.Level >= Level.Watch ? (Level?)d.Life.Level : null);
+                d.Life != null && d.Life.Level >= Level.Warning ? (Level?)d.Life.Level : null);
             Fact(g, gridLeft, top + 2 * row, gridWidth, "Temperature", Fmt.Temp(d.Temperature, Fahrenheit), null);
 
             int footY = Height - Ui.S(38);
