@@ -83,10 +83,19 @@ namespace StorageHealthMonitor
             Dictionary<string, BitLockerInfo> bitlocker = snap.Elevated
                 ? ReadBitLocker()
                 : new Dictionary<string, BitLockerInfo>(StringComparer.OrdinalIgnoreCase);
-            snap.Events = ReadEvents(o.EventDays, snap.Errors);
-            Dictionary<string, List<KeyValuePair<DateTime, Finding>>> ioErrors = snap.Elevated
-                ? ReadDeviceIoErrors(o.EventDays)
-                : new Dictionary<string, List<KeyValuePair<DateTime, Finding>>>();
+            Dictionary<string, List<KeyValuePair<DateTime, Finding>>> ioErrors = new Dictionary<string, List<KeyValuePair<DateTime, Finding>>>();
+            // Without the event log classes (Mono), calling a reader fails before its own error
+            // handling runs: that is noted the same way.
+            try
+            {
+                snap.Events = ReadEvents(o.EventDays, snap.Errors);
+                if (snap.Elevated)
+                    ioErrors = ReadDeviceIoErrors(o.EventDays);
+            }
+            catch (TypeLoadException ex)
+            {
+                snap.Errors.Add("System event log: " + ex.Message);
+            }
 
             // Holds the disk numbers claimed by physical drives. Any MSFT_Disk left unclaimed
             // afterwards is reported as a virtual disk.

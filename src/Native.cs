@@ -47,6 +47,16 @@ namespace StorageHealthMonitor
         public const int ThreadBackgroundBegin = 0x10000;
         public const int ThreadBackgroundEnd = 0x20000;
         public const int AllowMessage = 1;
+        public const int MSGFLT_ALLOW = 1;
+        public const int WM_SYSCOMMAND = 0x0112;
+        public const int SC_CLOSE = 0xF060;
+        public const uint THREAD_TERMINATE = 0x0001u;
+        public const int ERROR_SUCCESS = 0;
+        public const int ERROR_ACCESS_DENIED = 5;
+        // NVMe Device Self-test codes (CDW10): short, extended, and abort the running test.
+        public const int DST_SHORT = 0x1;
+        public const int DST_EXTENDED = 0x2;
+        public const int DST_ABORT = 0xF;
 
         /// <summary>
         /// HWND_BROADCAST, used to post a registered message to every top-level window.

@@ -205,7 +205,7 @@ namespace StorageHealthMonitor
             catch (Exception) { return -1; }
         }
 
-        static string Quoted(string value)
+        public static string Quoted(string value)
         {
             // Embedded quotes are dropped so the name cannot end the argument early; trailing
             // backslashes are trimmed because one before the closing quote would escape it. Null

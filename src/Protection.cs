@@ -35,8 +35,9 @@ namespace StorageHealthMonitor
         {
             string root = Path.GetPathRoot(source);
             string rest = source.Substring(root.Length).TrimStart('\\');
-            // "D:\Users\x" becomes "D\Users\x"; "\\srv\share\x" becomes "Network\srv\share\x".
-            string drive = root.StartsWith(@"\\") ? Path.Combine("Network", root.Trim('\\')) : root.Substring(0, 1).ToUpperInvariant();
+            // "D:\Users\x" becomes "D\Users\x"; "\\srv\share\x" becomes "Network\srv\share\x"; a "/" root
+            // (under Mono) adds nothing, so the path stays inside the backup.
+            string drive = root.StartsWith(@"\\") ? Path.Combine("Network", root.Trim('\\')) : root.Substring(0, 1).ToUpperInvariant().Trim('/');
             return Path.Combine(drive, rest);
         }
 

@@ -201,6 +201,10 @@ public class StepCard : Panel, IHeightForWidth {
 	public string StatusText;
 	public Level? StatusLevel;
 
+	// The protection page's form: the about text in the usual secondary colour, and hide starts the card
+	// collapsed (Tag "hidden") until the page shows it.
+	public StepCard(int number, string title, string tag, bool hide = false, string about = "")
+		: this(number, title, tag, false, about, Ui.Secondary) { if (hide) Tag = "hidden"; }
 	public StepCard(int number, string title, string tag, bool tagWarns, string text, Color textColor) {
 		SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
 			| ControlStyles.OptimizedDoubleBuffer, true);

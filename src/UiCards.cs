@@ -130,7 +130,7 @@ namespace StorageHealthMonitor
             Ui.DrawGlyph(g, "\uE76C", new Rectangle(pad + linkW + Ui.S(4), footY, Ui.S(14), Ui.S(28)), linkColor, Ui.S(10));
         }
 
-        private static void Fact(Graphics g, int x, int y, int w, string name, string value, Level? level)
+        internal static void Fact(Graphics g, int x, int y, int w, string name, string value, Level? level)
         {
             // The label column is capped at 120 or at half the width, whichever is smaller.
             int nameW = Math.Min(Ui.S(120), w / 2);
