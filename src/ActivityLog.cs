@@ -17,7 +17,7 @@ namespace StorageHealthMonitor
         static readonly object Gate = new object();
         const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
 
-        public static string FilePath { get { return Path.Combine(AppSettings.DataFolder, "activity.csv"); } }
+        public static string FilePath { get { return Path.Combine(AppSettings.UserDataFolder, "activity.csv"); } }
 
         /// <summary>
         /// Notes the start of a run. The first run on this account also begins the log, and its
@@ -53,7 +53,7 @@ namespace StorageHealthMonitor
             {
                 try
                 {
-                    Directory.CreateDirectory(AppSettings.DataFolder);
+                    Directory.CreateDirectory(AppSettings.UserDataFolder);
                     bool fresh = !File.Exists(FilePath);
                     // The byte order mark lets spreadsheet programs read the file as UTF-8.
                     File.AppendAllText(FilePath, (fresh ? "Time,Level,Category,Drive,Title,Details\r\n" : "") + line, new UTF8Encoding(true));

@@ -56,14 +56,11 @@ namespace StorageHealthMonitor
         public bool CopyFilesAtRisk = true;
         public bool MoveFilesAtRisk = false;
 
-        /// <summary>The signed-in user's own folder, which holds settings.xml.</summary>
+        /// <summary>The signed-in user's own folder: settings, alert state, activity log and history.</summary>
         public static string UserDataFolder
         {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "StorageHealthMonitor"); }
         }
-
-        /// <summary>Where this copy keeps its settings, alert state, activity log and history: the user's folder.</summary>
-        public static string DataFolder { get { return UserDataFolder; } }
 
         public static AppSettings Load() { return LoadFrom(UserDataFolder); }
         public void Save() { SaveTo(UserDataFolder); }

@@ -35,7 +35,7 @@ namespace StorageHealthMonitor {
       // folder is chosen once per process, so a failure falls back to the per-user folder for the
       // rest of the run.
       if (folder != null) return;
-      var local = Path.Combine(AppSettings.DataFolder, "History");
+      var local = Path.Combine(AppSettings.UserDataFolder, "History");
       try {
         Directory.CreateDirectory(MachinePaths.Root);
         Secure.CreateShared(MachinePaths.HistoryFolder);

@@ -278,9 +278,8 @@ namespace StorageHealthMonitor
 
         public static string Activate(string key)
         {
-            string k = NormalizeKey(key);
-            if (k == null) return "That doesn't look like a license key. A license key looks like SHMH-XXXXX-XXXXX-XXXXX-XXXXX.";
-            return Obtain("/api/activate", "key", k);
+            // The windows check the key's form first; the command line leaves that to the server.
+            return Obtain("/api/activate", "key", NormalizeKey(key) ?? key.Trim());
         }
 
         public static string StartTrial() { return Plain(Obtain("/api/trial")); }

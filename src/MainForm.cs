@@ -385,7 +385,7 @@ namespace StorageHealthMonitor
                 "Published by Sample Software Ltd.\r\n\r\n" +
                 "Watches the health of the drives in this PC, keeps a copy of your important files, and warns you about problems.\r\n" +
                 "It never repairs or reformats a drive. It writes only where you allow it: the copies of your files, files rescued or recovered to another drive, the write test you start, and moving files off damaged parts of a drive (which you can turn off).\r\n\r\n" +
-                "Settings, history and the log are stored in:\r\n" + AppSettings.DataFolder,
+                "Settings, history and the log are stored in:\r\n" + AppSettings.UserDataFolder,
                 "About", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

@@ -1551,8 +1551,8 @@ namespace StorageHealthMonitor
         private static void OpenDataFolder()
         {
             // Created first so opening it never fails on a new install.
-            Directory.CreateDirectory(AppSettings.DataFolder);
-            Shell.OpenFolder(AppSettings.DataFolder);
+            Directory.CreateDirectory(AppSettings.UserDataFolder);
+            Shell.OpenFolder(AppSettings.UserDataFolder);
         }
 
         private void ShowHelp()

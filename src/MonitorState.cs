@@ -28,7 +28,7 @@ namespace StorageHealthMonitor
         public DateTime LastTrialReminder;
         public bool TrayHintShown;
 
-        static string FilePath { get { return Path.Combine(AppSettings.DataFolder, "state.xml"); } }
+        static string FilePath { get { return Path.Combine(AppSettings.UserDataFolder, "state.xml"); } }
 
         public static MonitorState Load() { return Xml.Load<MonitorState>(FilePath); }
         public void Save() { Xml.Save(FilePath, this); }

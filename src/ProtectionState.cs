@@ -69,7 +69,7 @@ namespace StorageHealthMonitor
 
         public int Outside = 0;
 
-        static string FilePath { get { return Path.Combine(AppSettings.DataFolder, "protection.xml"); } }
+        static string FilePath { get { return Path.Combine(AppSettings.UserDataFolder, "protection.xml"); } }
 
         public static ProtectionState Load() { return Xml.Load<ProtectionState>(FilePath); }
         public void Save() { Xml.Save(FilePath, this); }
