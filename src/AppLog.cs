@@ -21,14 +21,6 @@ namespace StorageHealthMonitor
                 try
                 {
                     Directory.CreateDirectory(MachinePaths.Root);
-                    // Past 1 MB the log moves to app.old.log, so at most two files are kept.
-                    FileInfo file = new FileInfo(FilePath);
-                    if (file.Exists && file.Length > 1024 * 1024)
-                    {
-                        string old = Path.Combine(MachinePaths.Root, "app.old.log");
-                        if (File.Exists(old)) File.Delete(old);
-                        File.Move(FilePath, old);
-                    }
                     File.AppendAllText(FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
                         + "  [" + Environment.UserName + "]  " + message + Environment.NewLine);
                 }

@@ -26,7 +26,7 @@ namespace StorageHealthMonitor
         {
             this.folders = folders.ToList();
             this.snapshot = snapshot;
-            Text = "Where the copy is kept - Keepwell";
+            Text = "Where the copy is kept - Storage Health Monitor";
             Icon = AppIcons.App;
             Font = Ui.Body;
             AutoScaleMode = AutoScaleMode.None;

@@ -25,7 +25,7 @@ namespace StorageHealthMonitor
         {
             this.settings = settings;
             this.fullAccess = fullAccess;
-            Text = "Settings - Keepwell";
+            Text = "Settings - Storage Health Monitor";
             Icon = AppIcons.App;
             Font = Ui.Body;
             AutoScaleMode = AutoScaleMode.None;
@@ -171,7 +171,7 @@ namespace StorageHealthMonitor
             {
                 string problem = StartupManager.Enable(fullAccess);
                 if (problem != null)
-                    MessageBox.Show(this, "Keepwell couldn't be set to start with Windows: " + problem, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(this, "Storage Health Monitor couldn't be set to start with Windows: " + problem, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             else if (!cStartup.Checked && StartupManager.IsEnabled()) StartupManager.Disable();
             DialogResult = DialogResult.OK;

@@ -26,7 +26,7 @@ namespace StorageHealthMonitor
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int pad = Ui.S(44), top = Ui.S(22), sz = Ui.S(24);
             using (Bitmap b = AppIcons.DrawBitmap(Color.Empty, sz)) g.DrawImage(b, pad, top, sz, sz);
-            Ui.DrawText(g, "Keepwell", Ui.BodyStrong, new Rectangle(pad + sz + Ui.S(10), top, Ui.S(200), sz), Ui.Text, TextFormatFlags.VerticalCenter);
+            Ui.DrawText(g, "Storage Health Monitor", Ui.BodyStrong, new Rectangle(pad + sz + Ui.S(10), top, Ui.S(200), sz), Ui.Text, TextFormatFlags.VerticalCenter);
 
             if (Step > 0 && Steps > 0)
             {
