@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -20,9 +19,9 @@ public class RescueTests
     }
 
     // Started as RescueForm.StartRescue starts it, waited for as its Poll waits.
-    static RescueJob Rescue(string dest, bool skipSystem, params string[] sources)
+    static RescueJob Rescue(string dest, bool skipSystem, string source, string snapshotRoot = "")
     {
-        var job = new RescueJob(new RescueOptions { Sources = sources.ToList(), Destination = dest, Effort = RescueEffort.Normal, SmallFilesFirst = true, SkipSystemFolders = skipSystem });
+        var job = new RescueJob(new RescueOptions { Sources = { source }, Destination = dest, Effort = RescueEffort.Normal, SmallFilesFirst = true, SkipSystemFolders = skipSystem, SnapshotRoot = snapshotRoot, SnapshotLetter = snapshotRoot.Length > 0 ? "C" : "" });
         job.Start();
         for (int i = 0; i < 300; i++) { lock (job.Gate) if (job.Status.Finished) return job; Thread.Sleep(50); }
         throw new TimeoutException("The rescue did not finish");
@@ -114,5 +113,47 @@ public class RescueTests
         // Into the same folder again: what came out whole is not copied twice, the rest is tried again.
         s = Rescue(dest, true, src).Status;
         Assert.Equal(new[] { 3, 2, 0, 1 }, new[] { s.FilesTotal, s.AlreadyCopied, s.Ok, s.Failed });
+    }
+
+    [Fact]
+    public void Rescue_of_a_whole_volume_leaves_out_its_system_folders_only_when_asked()
+    {
+        // A shadow copy's device path is a volume root, as RescueForm's snapshot copy gives it.
+        string volume = TestEnv.Folder("volume");
+        foreach (var f in new[] { "Windows/System32/kernel32.dll", "Program Files/App/app.exe", "$Recycle.Bin/x.txt", "pagefile.sys", "Users/me/Windows/keep.txt", "Users/me/pagefile.sys", "notes.txt" })
+            Write(volume, f, "x");
+        foreach (bool skip in new[] { true, false })
+        {
+            var s = Rescue(TestEnv.Folder("dest"), skip, volume, volume).Status;
+            Assert.Equal(skip ? new[] { 3, 3 } : new[] { 7, 7 }, new[] { s.FilesTotal, s.Ok });
+        }
+    }
+
+    [Fact]
+    public void Backup_refuses_a_copy_inside_a_protected_folder_and_leaves_out_lock_files_and_missing_folders()
+    {
+        string docs = TestEnv.Folder("docs"), gone = Path.Combine(TestEnv.Temp, "gone-" + Guid.NewGuid().ToString("N"));
+        Write(docs, "report.docx", "text");
+        Write(docs, "~$report.docx", "lock");
+        Write(docs, "old.txt.shm-partial", "leftover");
+        var settings = new AppSettings { BackupFolder = docs };
+        settings.ProtectedFolders.AddRange(new[] { docs, gone });
+        var svc = new ProtectionService(settings, null);
+
+        var refused = Backup(svc);
+        Assert.StartsWith("The copy can't go inside a folder it protects (" + docs + ")", refused.Error);
+        Assert.Equal(refused.Error, svc.State.LastError);
+        Assert.False(Directory.Exists(svc.Root));
+        // "docs2" is beside "docs", not in it; no place chosen is a problem of its own.
+        Assert.Null(Protection.DestinationProblem(docs + "2", new[] { docs }));
+        Assert.Equal("Choose where the copy is kept.", Protection.DestinationProblem("", new[] { docs }));
+
+        settings.BackupFolder = TestEnv.Folder("backup");
+        var s = Backup(svc);
+        Assert.Equal(new[] { 1, 1, 1 }, new[] { s.Files, s.Copied, s.Failed });
+        Assert.Equal(new[] { "report.docx" }, Directory.GetFiles(Path.Combine(svc.Root, "Files", Protection.RelativePath(docs))).Select(Path.GetFileName));
+        Assert.Equal(gone, Assert.Single(s.Problems).Path);
+        Assert.Equal(1, svc.State.LastProblems);
+        Assert.Contains("Couldn't be copied:" + Environment.NewLine + "  " + gone, File.ReadAllText(s.LogPath));
     }
 }
