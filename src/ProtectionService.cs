@@ -112,6 +112,7 @@ namespace StorageHealthMonitor
         {
             Collect();
             if (Backup != null) return "A copy is already being made.";
+            if (Policy.Applies && !Policy.Current.AllowFileProtection) return "File protection is turned off by your IT administrator.";
             if (!Configured) return "Choose the folders to protect and where the copy is kept first.";
             backupStarted = DateTime.Now;
             // Started by hand or for a drive in trouble, it runs at normal priority.
@@ -234,6 +235,7 @@ namespace StorageHealthMonitor
             Collect();
             if (AtRiskJob != null) return "The files at risk are already being copied.";
             if (Moving) return "Files are being moved right now. Copy them to safety when that's done.";
+            if (Policy.Applies && !Policy.Current.AllowFileProtection) return "File protection is turned off by your IT administrator.";
             if (Settings.BackupFolder.Length == 0) return "Choose where the copy is kept first.";
             copying = State.AtRisk.Where(f => !f.IsSafe).ToList();
             if (copying.Count == 0) return "All the files at risk are safe already.";
