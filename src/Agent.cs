@@ -70,6 +70,15 @@ namespace StorageHealthMonitor
             var fresh = engine.Evaluate(snap, state, settings);
             // Evaluate may change the alert state, so it is saved before the alerts are delivered.
             state.Save();
+            // The files on damaged areas, found as the tray app finds them; IT is told how many, never which.
+            ProtectionState atRisk = ProtectionState.Load();
+            var due = FilesAtRisk.Due(snap, atRisk, false);
+            if (due.Count > 0)
+            {
+                fresh.AddRange(FilesAtRisk.Alerts(FilesAtRisk.Apply(atRisk, FilesAtRisk.LookUp(due, () => false, p => { })),
+                    "Copy them to safety in File protection while they can still be read."));
+                atRisk.Save();
+            }
             foreach (var a in fresh) ActivityLog.Write(a);
 
             BusinessConfig cfg = BusinessConfig.Load();
