@@ -29,9 +29,10 @@ namespace StorageHealthMonitor
                 // While the scrollbar is hidden its width is reserved anyway, so adding enough
                 // content to show it doesn't narrow every row and reflow the page.
                 int w = Math.Min(MaxContentWidth, ClientSize.Width - Padding.Horizontal - (VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth));
-                // Positions are offset by AutoScrollPosition (zero or negative), so children land
-                // where they belong in the scrolled view rather than at the top.
-                int x = Padding.Left + AutoScrollPosition.X, y = Padding.Top + AutoScrollPosition.Y;
+                // Positions start at DisplayRectangle, the padding offset by the scroll position,
+                // so children land where they belong in the scrolled view rather than at the top.
+                // (Mono's AutoScrollPosition already holds the padding; DisplayRectangle is the same on both.)
+                int x = DisplayRectangle.X, y = DisplayRectangle.Y;
                 foreach (Control c in Controls)
                 {
                     // A control tagged "hidden" still keeps its place in Controls but takes no
@@ -81,7 +82,7 @@ namespace StorageHealthMonitor
                 }
                 // Converts y back to unscrolled coordinates, so the scroll range is the full
                 // content height whatever the current scroll position is.
-                AutoScrollMinSize = new Size(0, y - AutoScrollPosition.Y + Padding.Bottom);
+                AutoScrollMinSize = new Size(0, y - DisplayRectangle.Y + Padding.Vertical);
             }
             finally { laying = false; }
             base.OnLayout(e);

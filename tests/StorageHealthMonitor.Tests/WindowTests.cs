@@ -56,12 +56,12 @@ public class WindowTests : IDisposable
             WindowsFormsSynchronizationContext.AutoInstall = false;
             try
             {
-                var pump = new Control();
-                pump.CreateControl();
-                SynchronizationContext.SetSynchronizationContext(new PostTo(pump));
+                using (var pump = new Control())
                 using (var form = open())
                 using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
                 {
+                    pump.CreateControl();
+                    SynchronizationContext.SetSynchronizationContext(new PostTo(pump));
                     int step = 0;
                     DateTime until = DateTime.Now.AddSeconds(30);
                     timer.Tick += (s, e) =>
@@ -114,7 +114,11 @@ public class WindowTests : IDisposable
             f =>
             {
                 Assert.Equal("Quit", Find<FluentButton>(f, "Quit").Text);
-                Assert.True(Find<ChoiceCard>(f, "Try it free for 14 days").Checked);
+                var trial = Find<ChoiceCard>(f, "Try it free for 14 days");
+                Assert.True(trial.Checked);
+                // The page's cards sit inside the body's padding, not beyond its right edge.
+                Assert.Equal(trial.Parent.Padding.Left, trial.Left);
+                Assert.InRange(trial.Right, 0, trial.Parent.ClientSize.Width - trial.Parent.Padding.Right);
                 Find<ChoiceCard>(f, "I bought a license");
                 Find<ChoiceCard>(f, "I already have an account");
                 Find<FluentButton>(f, "Buy a license");
