@@ -18,8 +18,10 @@ namespace StorageHealthMonitor
         // page or the window is hidden, and the layout must not follow that.
         public class HeroButton : FluentButton
         {
-            private bool shown = true;
-            public HeroButton(ButtonKind kind) : base("", kind, "") { }
+            // Hidden until the owner gives it a text and shows it, so no empty button shows before
+            // the first check.
+            private bool shown;
+            public HeroButton(ButtonKind kind) : base("", kind, "") { base.Visible = false; }
             public new bool Visible { get { return shown; } set { shown = value; base.Visible = value; } }
         }
 
