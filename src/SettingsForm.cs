@@ -58,15 +58,12 @@ namespace StorageHealthMonitor
             Add(new Label { Text = "Settings", Font = Ui.Title, ForeColor = Ui.Text, BackColor = Color.White, Margin = new Padding(0, 0, 0, Ui.S(8)) });
 
             Heading("Checking");
-            nInterval = Number("Check the drives every", settings.CheckIntervalMinutes, 5, 1440, "minutes");
+            nInterval = Number("Check the drives every", settings.CheckIntervalMinutes, 1, 1440, "minutes");
             cRemovable = Check("Also check USB and other removable drives", settings.IncludeRemovable);
 
             Heading("When a drive counts as a problem");
             nWarn = Number("Needs attention when health is below", settings.HealthWarning, 1, 100, "%");
-            nCrit = Number("A problem when health is below", settings.HealthCritical, 0, 99, "%");
-            // A problem is always below "needs attention": the lower level follows the higher one down.
-            nCrit.Maximum = nWarn.Value - 1;
-            nWarn.ValueChanged += (s, e) => nCrit.Maximum = nWarn.Value - 1;
+            nCrit = Number("A problem when health is below", settings.HealthCritical, 0, 100, "%");
             nSsd = Number("An SSD is too warm from", settings.SsdTempWarning, 40, 100, "°C");
             nHdd = Number("A hard disk is too warm from", settings.HddTempWarning, 35, 80, "°C");
             nSpace = Number("A volume is nearly full below", settings.LowSpacePercent, 1, 50, "% free");

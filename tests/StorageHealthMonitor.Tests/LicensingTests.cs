@@ -42,19 +42,6 @@ public class LicensingTests : IClassFixture<RefusingServer>
 {
     readonly RefusingServer server;
 
-    // Mono keeps the current user's registry under the HOME it started with, and changing HOME
-    // later doesn't move it; its store's path is set here, before first use, to a folder of the
-    // test run. Null when that couldn't be done, and then nothing is written to the registry.
-    static readonly string UserRegistry;
-
-    static LicensingTests()
-    {
-        FieldInfo store = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static);
-        if (store == null) return;
-        UserRegistry = Path.Combine(TestEnv.Folder("home"), ".mono", "registry");
-        store.SetValue(null, UserRegistry);
-    }
-
     public LicensingTests(RefusingServer server)
     {
         TestEnv.Init();
@@ -127,9 +114,12 @@ public class LicensingTests : IClassFixture<RefusingServer>
     public void The_agent_does_not_check_an_unactivated_computer()
     {
         string output;
+        bool hadHistory = Directory.Exists(MachinePaths.HistoryFolder);
+        int files = hadHistory ? Directory.GetFiles(MachinePaths.HistoryFolder).Length : 0;
         Assert.Equal(4, Exe(out output, "/agent", "/once"));
         Assert.Equal("This computer isn't activated: This computer has no license.", output.Trim());
-        Assert.False(Directory.Exists(MachinePaths.HistoryFolder));
+        Assert.Equal(hadHistory, Directory.Exists(MachinePaths.HistoryFolder));
+        if (hadHistory) Assert.Equal(files, Directory.GetFiles(MachinePaths.HistoryFolder).Length);
     }
 
     [Fact]
@@ -156,10 +146,10 @@ public class LicensingTests : IClassFixture<RefusingServer>
     [Fact]
     public void Start_with_Windows_uses_the_Run_key_or_the_task_never_both()
     {
-        Assert.True(UserRegistry != null, "the registry of the test run couldn't be set up");
+        Assert.True(TestEnv.UserRegistry != null, "the registry of the test run couldn't be set up");
         Assert.False(StartupManager.IsEnabled());
         Assert.Null(StartupManager.Enable(false));
-        Assert.True(Directory.Exists(Path.Combine(UserRegistry, "CurrentUser")));
+        Assert.True(Directory.Exists(Path.Combine(TestEnv.UserRegistry, "CurrentUser")));
         Assert.EndsWith("\" /tray", (string)RunValue());
         Assert.True(StartupManager.IsEnabled());
         Assert.False(StartupManager.TaskEnabled());

@@ -25,7 +25,7 @@ public class MainWindowTests
         List<DriveCard> cards = null;
         bool exited = false;
 
-        var ui = new Thread(() =>
+        TestEnv.OnUi(() =>
         {
             try
             {
@@ -55,10 +55,6 @@ public class MainWindowTests
             }
             catch (Exception e) { errors.Add(e); }
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.IsBackground = true;
-        ui.Start();
-        Assert.True(ui.Join(60000), "the message loop did not end");
         Assert.Empty(errors);
         Assert.True(exited);
 

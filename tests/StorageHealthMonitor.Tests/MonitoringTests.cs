@@ -104,9 +104,10 @@ public class MonitoringTests
     public void Activity_log_gives_back_an_entry_with_commas_quotes_and_line_breaks()
     {
         string details = "Copied 3 files, \"Tax 2024.pdf\" first\r\nthen the rest";
+        int before = ActivityLog.Load().Count;
         ActivityLog.Write(Level.Warning, "Rescue", "Disk 2 - WDC", "Rescue, partial", details);
         ActivityLog.Write(new AlertRecord { Time = T0, Level = Level.Critical, Drive = "Disk 1", Title = "Hot", Message = "plain" });
-        var entries = ActivityLog.Load();
+        var entries = ActivityLog.Load().Skip(before).ToList();
         Assert.Equal(2, entries.Count);
         Assert.Equal(new[] { "Rescue", "Disk 2 - WDC", "Rescue, partial", details },
             new[] { entries[0].Category, entries[0].Drive, entries[0].Title, entries[0].Details });

@@ -60,7 +60,9 @@ public class RescueTests
     }
 
     [Fact]
-    public void Backup_copies_protected_folders_and_a_second_run_only_what_changed()
+    public void Backup_copies_protected_folders_and_a_second_run_only_what_changed() { TestEnv.OnUi(BackupTwice); }
+
+    static void BackupTwice()
     {
         string dirA = TestEnv.Folder("docs"), dirB = TestEnv.Folder("photos"), backup = TestEnv.Folder("backup");
         string a1 = Write(dirA, "a1.txt", "one"), a2 = Write(dirA, "inner/a2.txt", "two");
@@ -130,7 +132,9 @@ public class RescueTests
     }
 
     [Fact]
-    public void Backup_refuses_a_copy_inside_a_protected_folder_and_leaves_out_lock_files_and_missing_folders()
+    public void Backup_refuses_a_copy_inside_a_protected_folder_and_leaves_out_lock_files_and_missing_folders() { TestEnv.OnUi(BackupRules); }
+
+    static void BackupRules()
     {
         string docs = TestEnv.Folder("docs"), gone = Path.Combine(TestEnv.Temp, "gone-" + Guid.NewGuid().ToString("N"));
         Write(docs, "report.docx", "text");

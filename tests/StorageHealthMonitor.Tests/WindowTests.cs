@@ -41,7 +41,7 @@ public class WindowTests : IDisposable
         Assert.Equal(LicenseStatus.Missing, Licensing.Load());
     }
 
-    // Opens the window with ShowDialog on a new STA thread, as the program does on its UI thread,
+    // Opens the window with ShowDialog on the tests' UI thread, as the program does on its UI thread,
     // and runs the steps from a timer in turn, each until it returns true (a step that does something
     // modal posts it with BeginInvoke, so the timer keeps ticking). Then every window still open is
     // closed. Returns what ShowDialog returned.
@@ -49,7 +49,7 @@ public class WindowTests : IDisposable
     {
         Exception error = null;
         DialogResult result = DialogResult.None;
-        var thread = new Thread(() =>
+        TestEnv.OnUi(() =>
         {
             // Mono's WindowsFormsSynchronizationContext posts every await's continuation to the
             // first thread of the process that made a control; this thread posts to itself instead.
@@ -83,9 +83,6 @@ public class WindowTests : IDisposable
             catch (Exception ex) { error = error ?? ex; }
             finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(60000), "The window did not close.");
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         return result;
     }
