@@ -32,6 +32,8 @@ public class MainWindowTests
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.ThreadException += (s, e) => errors.Add(e.Exception);
+                // Program.Main loads the license before it builds the tray app.
+                Assert.Equal(LicenseStatus.Missing, Licensing.Load());
                 var app = new TrayApp(false);
                 var started = DateTime.Now;
                 var poll = new System.Windows.Forms.Timer { Interval = 200 };
