@@ -15,29 +15,17 @@ using Xunit;
 // The setup, activation, settings and destination windows, opened as their callers open them and
 // driven like a user. The licence server is the stand-in, which refuses everything: nothing here
 // ever makes a licence.
-public class WindowTests : IDisposable
+public class WindowTests : IClassFixture<RefusingServer>
 {
-    Process server;
+    readonly RefusingServer server;
 
-    public WindowTests() { TestEnv.Init(); }
+    public WindowTests(RefusingServer server) { TestEnv.Init(); this.server = server; }
 
-    public void Dispose() { if (server != null) { server.Kill(); server.WaitForExit(); server.Dispose(); } }
-
-    // Starts the licence server stand-in on a free port of 127.0.0.1 and points Licensing at it;
-    // then loads the licence as Program does at start: there is none.
+    // Points Licensing at the licence server stand-in, then loads the licence as Program does at
+    // start: there is none.
     void StartServer()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestEnv.Repo, "stubs", "LicenseServer", "server.py") + "\" " + port) { UseShellExecute = false });
-        for (int i = 0; ; i++)
-        {
-            try { using (new TcpClient("127.0.0.1", port)) break; }
-            catch (SocketException) { if (i > 100) throw; Thread.Sleep(50); }
-        }
-        Environment.SetEnvironmentVariable("SHM_LICENSE_SERVER", "http://127.0.0.1:" + port);
+        Environment.SetEnvironmentVariable("SHM_LICENSE_SERVER", server.Url);
         Assert.Equal(LicenseStatus.Missing, Licensing.Load());
     }
 
