@@ -201,7 +201,11 @@ namespace StorageHealthMonitor
             var lock1 = Add(new FlowLayoutPanel { BackColor = Color.White, Width = Ui.S(588), Height = Ui.S(40),
                                                   WrapContents = false, Margin = new Padding(0) });
             var copyId = new FluentButton("Copy computer ID", ButtonKind.Secondary, "\uE8C8");
-            copyId.Click += (s, e) => { Clipboard.SetText(Licensing.MachineId()); Status("Computer ID copied.", Level.Good); };
+            copyId.Click += (s, e) =>
+            {
+                try { Clipboard.SetText(Licensing.MachineId()); Status("Computer ID copied.", Level.Good); }
+                catch (System.Runtime.InteropServices.ExternalException) { Status("The clipboard is busy: try again.", Level.Warning); }
+            };
             var import = new FluentButton("Import license file", ButtonKind.Secondary, "\uE896");
             import.Click += (s, e) => ImportFile();
             lock1.Controls.AddRange(new Control[] { copyId, import });

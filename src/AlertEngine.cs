@@ -181,7 +181,7 @@ namespace StorageHealthMonitor {
                     // A ReminderHours of 0 or less turns reminders off. With 24, a drive still at
                     // Warning gets one reminder per day, measured from LastReminder.
                     if (old != null && d.Verdict >= Level.Warning && s.ReminderHours > 0
-                        && (snap.Time - old.LastReminder).TotalHours >= s.ReminderHours) {
+                        && (snap.Time - ds.LastReminder).TotalHours >= s.ReminderHours) {
                         if (s.AlertDataLoss && newRisk >= Level.Warning) Add(alerts, snap, newRisk, name, "Data still at risk", RiskMessage(d));
                         else Add(alerts, snap, d.Verdict, name, "Still unresolved", TopFindings(d));
                         ds.LastReminder = snap.Time;
@@ -202,6 +202,7 @@ namespace StorageHealthMonitor {
             // Drives that were there before and are gone now, reported once; a single miss is
             // carried over silently in case the drive returns.
             if (!first) {
+                bool noneCollected = newDrives.Count == 0;
                 foreach (var old in state.Drives) {
                     // Removable drives are never reported as missing, since unplugging them is
                     // expected.
@@ -210,7 +211,7 @@ namespace StorageHealthMonitor {
                     if (stillThere) continue;
                     // If no drive at all was collected, the scan itself most likely failed. Every
                     // old drive is kept as it was and its Missed count is left untouched.
-                    if (newDrives.Count == 0) { newDrives.Add(old); continue; } // collection problem, not a real loss
+                    if (noneCollected) { newDrives.Add(old); continue; } // collection problem, not a real loss
                     // A drive must miss two scans in a row before it is reported. The first miss
                     // raises Missed to 1 and carries the old state forward. If the drive then
                     // returns, Snapshot builds a fresh DriveState without copying Missed, so the

@@ -161,15 +161,16 @@ namespace StorageHealthMonitor {
                 });
                 result.Files.AddRange(byPath.Values);
                 // Areas that overlapped no file's data, even if a file lay near them, are listed
-                // as not in files.
+                // as not in files. A stopped scan did not reach every file, so it lists none.
+                if (cancelled()) break;
                 foreach (var target in targets.Where(t => !hit.Contains(t)))
                     result.NotInFiles.Add(Describe(target.Area) + ": on " + root + " but not inside any file (free space or the file system's own data)");
 
-                // Cancellation is checked after a whole partition. Areas of partitions not reached
-                // stay in remaining.
+                // Cancellation is checked after a whole partition too. Areas of partitions not
+                // reached stay in remaining, and are not described.
                 if (cancelled()) break;
             }
-            result.NotInFiles.AddRange(remaining.Select(a => Describe(a) + ": outside every partition"));
+            if (!cancelled()) result.NotInFiles.AddRange(remaining.Select(a => Describe(a) + ": outside every partition"));
             return result;
         }
 

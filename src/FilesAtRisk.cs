@@ -138,7 +138,8 @@ namespace StorageHealthMonitor
                 // Stored only after success, so the next Due call skips this drive until its areas
                 // change or a week passes.
                 state.SetLookup(l.Key, l.Signature);
-                state.LookupError = "";
+                // A drive that failed in the same batch keeps its error shown.
+                if (lookups.All(x => x.Error == null)) state.LookupError = "";
             }
             // Only drives looked up in this call count; a drive not in this batch adds nothing.
             state.Outside = lookups.Where(l => l.Error == null).Sum(l => l.Outside);

@@ -546,7 +546,9 @@ namespace StorageHealthMonitor
             if (!File.Exists(ActivityLog.FilePath)) return;
             using (SaveFileDialog save = new SaveFileDialog { Filter = "CSV file (*.csv)|*.csv", FileName = "Keepwell log " + DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".csv" })
             {
-                if (save.ShowDialog(this) == DialogResult.OK) File.Copy(ActivityLog.FilePath, save.FileName, true);
+                if (save.ShowDialog(this) != DialogResult.OK) return;
+                try { File.Copy(ActivityLog.FilePath, save.FileName, true); }
+                catch (Exception ex) { MessageBox.Show(this, "The log could not be saved: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }
         }
 
@@ -1017,7 +1019,9 @@ namespace StorageHealthMonitor
         private static void CopyRows(ListView lv)
         {
             string[] lines = lv.SelectedItems.Cast<ListViewItem>().Select(i => string.Join("\t", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray())).ToArray();
-            if (lines.Length > 0) Clipboard.SetText(string.Join(Environment.NewLine, lines));
+            if (lines.Length > 0)
+                try { Clipboard.SetText(string.Join(Environment.NewLine, lines)); }
+                catch (ExternalException) { MessageBox.Show(lv, "The clipboard is busy: try again.", lv.FindForm().Text); }
         }
 
         private static void FitColumns(ListView lv)

@@ -192,11 +192,11 @@ namespace StorageHealthMonitor
                 using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
                 {
                     System.Threading.Tasks.Task<string> err = p.StandardError.ReadToEndAsync();
-                    p.StandardOutput.ReadToEnd();
-                    // Stderr is read asynchronously while stdout is read to the end, so neither
-                    // pipe can fill and stall schtasks.
+                    p.StandardOutput.ReadToEndAsync();
+                    // Both pipes are read asynchronously, so neither can fill and stall schtasks,
+                    // and the waits below bound a schtasks that stalls; one still running is ended.
                     err.Wait(15000);
-                    p.WaitForExit(15000);
+                    if (!p.WaitForExit(15000)) { p.Kill(); return -1; }
                     // -1 covers both a timeout and a failure to start, so callers cannot tell it
                     // from a real schtasks exit code of -1.
                     return p.HasExited ? p.ExitCode : -1;

@@ -139,9 +139,11 @@ namespace StorageHealthMonitor
                                                     FileAccess.Write, FileShare.None, 1 << 16, FileOptions.WriteThrough))
                     {
                         var copier = new RescueReader { Effort = RescueEffort.Thorough };
-                        // A cancel request is checked only once, before copying starts; Copy
-                        // returning false is then reported as "Stopped".
+                        // A cancel request is checked before copying starts and after each block
+                        // and retry; Copy returning false is then reported as "Stopped".
                         if (cancelled()) copier.Stop = true;
+                        copier.Advanced = p => { if (cancelled()) copier.Stop = true; };
+                        copier.Retrying = (done, total) => { if (cancelled()) copier.Stop = true; };
                         if (!copier.Copy(src, dst)) return Left(r, "Stopped");
                         unreadable = copier.Unreadable;
                         dst.Flush(true);
@@ -182,15 +184,21 @@ namespace StorageHealthMonitor
                     // The new copy landed on trouble too: not this pass's problem.
                     return Left(r, "The drive put the new copy on a damaged area too; it's tried again later");
                 }
+                // Checked once more after the compare, so a write made meanwhile is not undone by
+                // the swap.
+                info.Refresh();
+                if (info.Length != length || info.LastWriteTimeUtc != written)
+                    return Left(r, "It changed while being moved; it's moved later");
 
                 // The time is set on the copy before the swap and set again afterwards, because
                 // File.Replace and the attribute changes can each move it.
                 File.SetLastWriteTimeUtc(RescueJob.LongPath(temp), written);
                 // File.Replace fails on a read-only destination, so that flag is cleared first;
-                // the full original attributes are restored afterwards.
+                // the full original attributes are restored afterwards, or when the swap fails.
                 if ((attrs & FileAttributes.ReadOnly) != 0)
                     File.SetAttributes(RescueJob.LongPath(path), attrs & ~FileAttributes.ReadOnly);
-                File.Replace(RescueJob.LongPath(temp), RescueJob.LongPath(path), null, false);
+                try { File.Replace(RescueJob.LongPath(temp), RescueJob.LongPath(path), null, false); }
+                catch { if ((attrs & FileAttributes.ReadOnly) != 0) File.SetAttributes(RescueJob.LongPath(path), attrs); throw; }
                 // Once Replace succeeds, the temp name no longer exists, so it must not be deleted
                 // in finally.
                 temp = null;

@@ -547,9 +547,9 @@ namespace StorageHealthMonitor
                 phase = task.Phase; error = task.Error; summary = task.Summary; logPath = task.LogPath;
                 done = task.Done; total = task.Total; finished = task.Finished;
                 found = task.Found.Count;
-                // A recovery never shows a list; the quicker ones show theirs as they grow. Rebuilding it is the
-                // expensive part, so it waits until the count has moved and three seconds have gone since last time.
-                bool refresh = findKind != "recover" && (finished || (found != listedCount && (DateTime.Now - lastListRefresh).TotalSeconds >= 3));
+                // A recovery or a partition search never shows a list, so the last scan's stays; the scans show theirs as they grow.
+                // Rebuilding it is the expensive part, so it waits until the count has moved and three seconds have gone since last time.
+                bool refresh = findKind != "recover" && findKind != "partitions" && (finished || (found != listedCount && (DateTime.Now - lastListRefresh).TotalSeconds >= 3));
                 if (refresh) files = task.Found.ToList();
                 if (finished) partitions = task.Partitions.ToList();
             }

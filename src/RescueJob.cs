@@ -197,6 +197,8 @@ namespace StorageHealthMonitor
                             continue;
                         }
                         string outcome = CopyFile(item);
+                        // A stopped copy was deleted, so it is not counted as done.
+                        if (outcome == "Stopped") break;
                         lock (Gate)
                         {
                             Status.FilesDone++;

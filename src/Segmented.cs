@@ -249,9 +249,12 @@ public class StepCard : Panel, IHeightForWidth {
 		if (Parent != null) Parent.PerformLayout();
 	}
 	public void SetProgress(string phaseText, string detailText, double done) {
+		// A phase text that comes or goes changes the card's height, so the parent must re-measure.
+		bool measure = phase.Text.Length == 0 != string.IsNullOrEmpty(phaseText);
 		phase.Text = phaseText ?? "";
 		detail.Text = detailText ?? "";
 		fraction = done;
+		if (measure && Parent != null) Parent.PerformLayout();
 		// Only the bar is repainted. barBounds stays empty until a layout has run while Running.
 		Invalidate(barBounds);
 	}

@@ -272,12 +272,12 @@ namespace StorageHealthMonitor
 
         /// <summary>
         /// This mirrors the layout in OnPaint: 14 px top, the title line, an optional 2 px gap plus
-        /// wrapped description, and 14 px bottom. The 56 here equals the 48 text offset plus the 12
-        /// right margin minus... keep both in sync when changing either.
+        /// wrapped description, and 14 px bottom. The 60 here equals the 48 text offset plus the 12
+        /// right margin; keep both in sync when changing either.
         /// </summary>
         public int PreferredHeight(int width)
         {
-            int textW = width - Ui.S(56) - (ShowShield ? Ui.S(28) : 0);
+            int textW = width - Ui.S(60) - (ShowShield ? Ui.S(28) : 0);
             return Ui.S(14) + Ui.BodyStrong.Height + (Description.Length > 0 ? Ui.S(2) + Ui.TextHeight(Description, Ui.Body, textW) : 0) + Ui.S(14);
         }
 

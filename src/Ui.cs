@@ -160,6 +160,14 @@ public class DriveChoice : Control, IHeightForWidth
         protected override void OnKeyDown(KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Space && Usable) { Checked = true; e.Handled = true; }
+            // Up and Down move to the card above or below that can be chosen, as in a radio group.
+            if ((e.KeyCode == Keys.Up || e.KeyCode == Keys.Down) && Parent != null)
+            {
+                var cards = Parent.Controls.OfType<DriveChoice>().Where(c => c.Usable || c == this).ToList();
+                int i = cards.IndexOf(this) + (e.KeyCode == Keys.Down ? 1 : -1);
+                if (i >= 0 && i < cards.Count) { cards[i].Focus(); cards[i].Checked = true; }
+                e.Handled = true;
+            }
             base.OnKeyDown(e);
         }
 }

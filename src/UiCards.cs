@@ -234,7 +234,7 @@ namespace StorageHealthMonitor
             if (h != hot) { hot = h; Cursor = h.Length > 0 ? Cursors.Hand : Cursors.Default; Invalidate(); }
             base.OnMouseMove(e);
         }
-        protected override void OnMouseLeave(EventArgs e) { hot = ""; Invalidate(); base.OnMouseLeave(e); }
+        protected override void OnMouseLeave(EventArgs e) { hot = ""; Cursor = Cursors.Default; Invalidate(); base.OnMouseLeave(e); }
         protected override void OnMouseClick(MouseEventArgs e)
         {
             string h = HitTest(e.Location);

@@ -90,6 +90,8 @@ public class AtRiskTests
             Assert.Equal((Level.Critical, "Files at risk found"), (alert.Level, alert.Title));
             Assert.StartsWith("1 file sits on damaged or hard-to-read areas of " + d.ShortName, alert.Message);
             Assert.EndsWith(". Copy them.", alert.Message);
+            // A lookup stopped before it reached the files concludes nothing about where the areas lie.
+            Assert.Empty(BadAreaFinder.FindFiles(1, 512, due.Single(x => x.Key == d.Key).BadAreas, () => true, null).NotInFiles);
         }
         finally
         {

@@ -149,6 +149,17 @@ public class MonitoringTests
             Assert.Empty(engine.Evaluate(Snap(T0.AddHours(30), Drive(verdict: Level.Warning)), state, cfg));
             Assert.Equal(new[] { "Back to normal" }, Titles(engine.Evaluate(Snap(T0.AddHours(31), Drive()), state, cfg)));
         }
+        // A serious alert in the check where a reminder falls due restarts the clock instead.
+        var again = new MonitorState();
+        Func<int, long, string[]> at = (hours, realloc) =>
+        {
+            var d = Drive(verdict: Level.Warning);
+            d.Reallocated = realloc;
+            return Titles(engine.Evaluate(Snap(T0.AddHours(hours), d), again, new AppSettings()));
+        };
+        at(0, 1);
+        Assert.Equal(new[] { "More reallocated sectors" }, at(24, 2));
+        Assert.Equal(new[] { "Still unresolved" }, at(48, 2));
     }
 
     [Fact]
@@ -162,6 +173,7 @@ public class MonitoringTests
         // A check that found no drive at all is a failed check, not a loss.
         Assert.Empty(engine.Evaluate(Snap(T0.AddHours(1)), state, cfg));
         Assert.Equal(2, state.Drives.Count);
+        Assert.All(state.Drives, x => Assert.Equal(0, x.Missed));
         Assert.Empty(engine.Evaluate(Snap(T0.AddHours(2), other), state, cfg));
         var gone = engine.Evaluate(Snap(T0.AddHours(3), other), state, cfg);
         Assert.Equal(new[] { "Drive no longer detected" }, Titles(gone));

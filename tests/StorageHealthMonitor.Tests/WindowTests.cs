@@ -206,6 +206,29 @@ public class WindowTests : IClassFixture<RefusingServer>
     }
 
     [Fact]
+    public void A_running_step_makes_room_for_the_phase_text_that_comes_after_it_starts()
+    {
+        TestEnv.OnUi(() =>
+        {
+            // The protection page's copy card, in its page, as it shows a copy under way.
+            using (var form = new Form { Width = 700, Height = 500 })
+            {
+                var body = new StackPanel { Dock = DockStyle.Fill };
+                var card = new StepCard(0, "Your copy", "", hide: false);
+                body.Controls.Add(card);
+                form.Controls.Add(body);
+                form.Show();
+                card.SetState(StepState.Running);
+                card.SetProgress("Copying new and changed files", "1 MB of 2 MB", 0.5);
+                Application.DoEvents();
+                Label phase = All(card).OfType<Label>().Single(l => l.Text == "Copying new and changed files");
+                Assert.True(phase.Height > 0);
+                Assert.Equal(card.PreferredHeight(card.Width), card.Height);
+            }
+        });
+    }
+
+    [Fact]
     public void Destination_window_offers_the_drives_and_gives_the_folder_for_the_copy()
     {
         DestinationForm form = null;
