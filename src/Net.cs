@@ -196,10 +196,10 @@ namespace StorageHealthMonitor
                     // Both pipes are read asynchronously, so neither can fill and stall schtasks,
                     // and the waits below bound a schtasks that stalls; one still running is ended.
                     err.Wait(15000);
-                    if (!p.WaitForExit(15000)) { p.Kill(); return -1; }
                     // -1 covers both a timeout and a failure to start, so callers cannot tell it
                     // from a real schtasks exit code of -1.
-                    return p.HasExited ? p.ExitCode : -1;
+                    if (!p.WaitForExit(15000)) { p.Kill(); return -1; }
+                    return p.ExitCode;
                 }
             }
             catch (Exception) { return -1; }
