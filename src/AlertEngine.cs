@@ -341,12 +341,12 @@ namespace StorageHealthMonitor {
         static bool Grew(long? now, long? before) { return now != null && before != null && now.Value > before.Value; }
 
         static string RiskMessage(DriveSnapshot d) {
-            string telemetry = d.Risk.NearlyEmpty ? "Don't store important files or backups on this drive."
+            string advice = d.Risk.NearlyEmpty ? "Don't store important files or backups on this drive."
                 : d.Risk.Level == Level.Critical ? "Copy anything important on this drive somewhere else now."
                 : "Make sure everything important on this drive is backed up.";
             // At most the two most severe reasons at Warning or above are used.
             var why = d.Risk.Reasons.Where(r => r.Level >= Level.Warning).OrderByDescending(r => r.Level).Take(2).Select(r => r.Text + ".").ToArray();
-            return telemetry + " " + string.Join(" ", why);
+            return advice + " " + string.Join(" ", why);
         }
 
         static string TopFindings(DriveSnapshot d) {

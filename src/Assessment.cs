@@ -262,10 +262,10 @@ namespace StorageHealthMonitor
                     ? " sector has failed and been replaced with a spare"
                     : " sectors have failed and been replaced with spares"));
 
-            var mismatch = d.Smart.FirstOrDefault(x => x.Id == 187);
+            var reportedUncorrectable = d.Smart.FirstOrDefault(x => x.Id == 187);
             // Property pattern; it is false when attribute 187 is missing (null).
-            if (mismatch is { Raw: > 0 })
-                add(Level.Warning, $"{Fmt.Num(mismatch.Raw)} read error(s) the drive could not correct");
+            if (reportedUncorrectable is { Raw: > 0 })
+                add(Level.Warning, $"{Fmt.Num(reportedUncorrectable.Raw)} read error(s) the drive could not correct");
             var crc = d.Smart.FirstOrDefault(x => x.Id == 199);
             if (crc is { Raw: > 0 })
                 add(Level.Info, $"{Fmt.Num(crc.Raw)} connection (CRC) error(s), usually from a loose or faulty cable");
@@ -438,17 +438,17 @@ namespace StorageHealthMonitor
                 // With nothing used yet, one point is the smallest budget that keeps the division
                 // finite; the result then counts as a minimum, not a figure.
                 double budget = used == 0 ? 1.0 : used + 0.5;
-                double d2 = t.BytesPerDay.Value <= 0 ? double.PositiveInfinity
+                double daysAtWriteRate = t.BytesPerDay.Value <= 0 ? double.PositiveInfinity
                             : (pct - 0.5) / (budget / d.DataWrittenBytes.Value * t.BytesPerDay.Value);
                 // The written-bytes estimate replaces the health trend only when it is shorter, so
                 // the more cautious figure wins.
-                if (!days.HasValue || d2 < days)
+                if (!days.HasValue || daysAtWriteRate < days)
                 {
-                    days = d2;
+                    days = daysAtWriteRate;
                     minimum = used == 0;
                     basis = "at the " + Fmt.Data(t.BytesPerDay) + " a day this PC writes to it";
                     extra = $" This PC writes about {Fmt.Data(t.BytesPerDay)} a day to it (measured over the last "
-                            + $"{Duration(t.RateDays)}). At that rate the rest of its endurance lasts {Span(d2, minimum)}.";
+                            + $"{Duration(t.RateDays)}). At that rate the rest of its endurance lasts {Span(daysAtWriteRate, minimum)}.";
                 }
             }
             // Power-on time is the last resort, used only with no trend or rate and at least 50
@@ -483,7 +483,7 @@ namespace StorageHealthMonitor
             }
             // Only an episode that is over, or one without a pace, is mentioned here, matching
             // PastEpisode everywhere else.
-            string cave = PastEpisode(t)
+            string caveat = PastEpisode(t)
                 ? " Health also fell " + Points(t.Episode!.Points) + " " + When(t.Episode)
                   + " without matching writes, so this estimate is uncertain: if that happens again, the drive could wear out much sooner."
                 : "";
@@ -494,7 +494,7 @@ namespace StorageHealthMonitor
                 l.Short = "–";
                 l.Level = Level.Info;
                 l.Basis = "the drive has hardly been used";
-                l.Detail = sb + " That is too little use to project from." + cave;
+                l.Detail = sb + " That is too little use to project from." + caveat;
                 return WithRisk(l, risk);
             }
             // Capped at 10 years, to match the "more than 10 years" ceiling of Span and ShortSpan.
@@ -509,7 +509,7 @@ namespace StorageHealthMonitor
                 : days.Value < 365 ? Level.Warning
                 : Level.Good;
             sb.Append(extra);
-            sb.Append(cave);
+            sb.Append(caveat);
             sb.Append(" This covers wear only: sudden failures can't be predicted this way, which is what the data-loss risk is for.");
             l.Detail = sb.ToString();
             return WithRisk(l, risk);
@@ -564,7 +564,7 @@ namespace StorageHealthMonitor
             if (days >= 60) return p + round(days / 30.44).ToString("0", Ui) + " months";
             if (days >= 14) return p + round(days / 7).ToString("0", Ui) + " weeks";
             if (days < 1) return minimum ? "more than a day" : "less than a day";
-            double d2 = round(days); return p + d2.ToString("0", Ui) + (d2 == 1 ? " day" : " days");
+            double wholeDays = round(days); return p + wholeDays.ToString("0", Ui) + (wholeDays == 1 ? " day" : " days");
         }
 
         // "between 6 months and 2 years": a bounded span from the pace

@@ -186,8 +186,8 @@ namespace StorageHealthMonitor {
 
       t.Days = (now - rows[0].Time).TotalDays;
       // This list is never empty because the current reading, timestamped now, was just appended.
-      var widened = rows.Where(r => r.Time >= now.AddDays(-TrendDays)).ToList();
-      var first = widened[0];
+      var recent = rows.Where(r => r.Time >= now.AddDays(-TrendDays)).ToList();
+      var first = recent[0];
       double span = (now - first.Time).TotalDays;
       // There must be at least 2 days of data, and a counter that went backwards is ignored. The
       // result is capped at 24 because more than a day's hours per day isn't possible.
@@ -235,10 +235,10 @@ namespace StorageHealthMonitor {
               // This is the health a drive would lose for burstWritten bytes at its lifetime
               // average. At 90% health after 10 TB written, 1 TB during the pace gives 1 × 10.5 /
               // 10 = 1.05 points.
-              double normalPerStep = burstWritten * (100 - d.HealthPercent.Value + .5) / d.DataWrittenBytes.Value;
+              double normalLoss = burstWritten * (100 - d.HealthPercent.Value + .5) / d.DataWrittenBytes.Value;
               // Wear is abnormal only when the loss is at least 2 points and more than three times
               // that average plus one point.
-              t.Abnormal = delta >= 2 && delta > 3 * normalPerStep + 1;
+              t.Abnormal = delta >= 2 && delta > 3 * normalLoss + 1;
             }
           }
         }
@@ -250,7 +250,7 @@ namespace StorageHealthMonitor {
       if (!d.HealthPercent.HasValue || !d.DataWrittenBytes.HasValue || d.DataWrittenBytes.Value<=0) return null;
       // This is the health lost per byte over the drive's lifetime. The extra half point keeps it
       // from being zero on a drive still at 100%.
-      double normalPerStep = (100 - d.HealthPercent.Value + .5) / d.DataWrittenBytes.Value;
+      double normalPerByte = (100 - d.HealthPercent.Value + .5) / d.DataWrittenBytes.Value;
       var intervals = new List<HistoryPoint[]>();
       HistoryPoint prev = null;
       foreach (var r in rows) {
@@ -270,23 +270,23 @@ namespace StorageHealthMonitor {
         var before=intervals[i][0]; var start=intervals[i][1]; var end=intervals[j][1];
         // The drop is measured from the reading before the first fall only when that reading is
         // close enough to the fall to belong to the burst.
-        bool runEarlier_ = Gap(before, start) <= BurstGapHours;
-        var baseline = runEarlier_ ? before : start;
+        bool beforeInBurst = Gap(before, start) <= BurstGapHours;
+        var baseline = beforeInBurst ? before : start;
         int observedDrop = baseline.Health.Value - end.Health.Value;
         // A single isolated drop is never an episode. It needs several drops, or one fall close
         // behind its previous reading, and at least two points lost.
-        if ((j>i || runEarlier_) && observedDrop>=2 && baseline.DataWritten.HasValue && end.DataWritten.HasValue) {
-          double normal = Math.Max(0, end.DataWritten.Value - baseline.DataWritten.Value);
-          if (observedDrop > 3*normal*normalPerStep + 1) {
+        if ((j>i || beforeInBurst) && observedDrop>=2 && baseline.DataWritten.HasValue && end.DataWritten.HasValue) {
+          double burstWritten = Math.Max(0, end.DataWritten.Value - baseline.DataWritten.Value);
+          if (observedDrop > 3*burstWritten*normalPerByte + 1) {
             best = new WearEpisode {
               Before=before.Time, Start=start.Time, End=end.Time,
               FromHealth=before.Health.Value, ToHealth=end.Health.Value,
-              Written=before.DataWritten.HasValue ? Math.Max(0,end.DataWritten.Value-before.DataWritten.Value) : normal
+              Written=before.DataWritten.HasValue ? Math.Max(0,end.DataWritten.Value-before.DataWritten.Value) : burstWritten
             };
             // Cadence is the average gap between drops in the burst. For example, three drops
             // spread over 12 hours from the baseline, with the drop before counted, give 12/3 = 4
             // hours.
-            cadence=Gap(baseline,end)/(j-i+(runEarlier_?1:0));
+            cadence=Gap(baseline,end)/(j-i+(beforeInBurst?1:0));
             lastBurst=end;
           }
         }

@@ -413,7 +413,7 @@ namespace StorageHealthMonitor
             if (exiting) return;
             state.Alerts.Insert(0, a);
             // Keeps the newest 500 alerts. New alerts go at the front, so the oldest ones are cut.
-            if (state.Alerts.Count > 500) state.Alerts.RemoveRange(500, state.Alerts.Count - 500);
+            if (state.Alerts.Count > AlertEngine.MaxStoredAlerts) state.Alerts.RemoveRange(AlertEngine.MaxStoredAlerts, state.Alerts.Count - AlertEngine.MaxStoredAlerts);
             state.Save();
             ActivityLog.Write(a);
             var list = new List<AlertRecord> { a };
