@@ -490,11 +490,11 @@ namespace StorageHealthMonitor
             {
                 long at = w.Find("PK\x05\x06", p, limit);
                 if (at < 0) return 0;
-                long comment = w.U32(at + 12, true);
+                long centralSize = w.U32(at + 12, true);
                 long centralAt = w.U32(at + 16, true);
                 int commentLength = w.U16(at + 20, true);
                 bool zip64End = centralAt == 0xFFFFFFFF;
-                if (!zip64End && centralAt + comment != at) { p = at + 4; continue; }
+                if (!zip64End && centralAt + centralSize != at) { p = at + 4; continue; }
                 // Central directory file names are searched to tell Office Open XML, ODF, EPUB,
                 // APK and JAR apart. For ZIP64 the last 1 MiB before the record is used.
                 string names = w.Latin(zip64End ? Math.Max(0, at - 1024 * 1024) : centralAt, (int)Math.Min(1024 * 1024, at - (zip64End ? Math.Max(0, at - 1024 * 1024) : centralAt)));
@@ -579,11 +579,11 @@ namespace StorageHealthMonitor
         {
             if (w.B(4) != 0x27 || w.B(5) != 0x1C) return 0;
             long next = (long)w.U64(12);
-            long distance = (long)w.U64(20);
+            long nextSize = (long)w.U64(20);
             // Next-header offset and size from the start header. The file is the 32-byte start
             // header plus both.
-            if (next < 0 || distance <= 0 || distance > (1L << 30) || next > (1L << 36)) return 0;
-            return 32 + next + distance;
+            if (next < 0 || nextSize <= 0 || nextSize > (1L << 30) || next > (1L << 36)) return 0;
+            return 32 + next + nextSize;
         }
 
         long Sqlite()
@@ -635,18 +635,18 @@ namespace StorageHealthMonitor
         long Ebml(out string ext)
         {
             ext = "mkv";
-            int idLen;
-            long idValue = w.VInt(4, out idLen);
-            if (idLen == 0 || idValue > 4096) return 0;
-            long docType = 4 + idLen;
-            string doc = w.Latin(docType, (int)idValue);
+            int headerLenLen;
+            long headerSize = w.VInt(4, out headerLenLen);
+            if (headerLenLen == 0 || headerSize > 4096) return 0;
+            long bodyStart = 4 + headerLenLen;
+            string doc = w.Latin(bodyStart, (int)headerSize);
             if (doc.Contains("webm")) ext = "webm";
-            if (w.U32BE(docType + idValue) != 0x18538067) return 0;
+            if (w.U32BE(bodyStart + headerSize) != 0x18538067) return 0;
             int lenLen;
-            long size = w.VInt(docType + idValue + 4, out lenLen);
+            long size = w.VInt(bodyStart + headerSize + 4, out lenLen);
             // A size with all value bits set means "unknown size", which gives no end.
             if (lenLen == 0 || size == (1L << 7 * lenLen) - 1) return 0;
-            return docType + idValue + 4 + lenLen + size;
+            return bodyStart + headerSize + 4 + lenLen + size;
         }
 
         /// <summary>

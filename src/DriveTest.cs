@@ -152,7 +152,7 @@ namespace StorageHealthMonitor
                     if (re != null && re.IsDeviceGone)
                         replace.Add("The drive stopped responding during the test. Check its cable or connection; "
                             + "if it happens again, the drive is failing");
-                    else if ((re != null && re.Code == 5) || ex is UnauthorizedAccessException)
+                    else if ((re != null && re.Code == Native.ERROR_ACCESS_DENIED) || ex is UnauthorizedAccessException)
                         record.Steps.Add("The test needs full access: choose Allow full access, then test again.");
                     else
                         record.Steps.Add("The test stopped because of an error: " + ex.Message);
@@ -270,11 +270,11 @@ namespace StorageHealthMonitor
             // and 5.
             if (log == null || log.Length < 32) return "finished, but its result couldn't be read.";
 
-            int status2 = log[4];
+            int newestStatus = log[4];
             // Byte 4 holds two fields: the high nibble is the kind of test, and the low nibble is
             // the result read below.
-            int code = status2 >> 4;
-            int result = status2 & 0xF;
+            int code = newestStatus >> 4;
+            int result = newestStatus & 0xF;
             // Only a pass or a failure found by the drive says something about the drive. A test
             // that was stopped or interrupted does not count as a check, so it is not added to
             // parts.
@@ -513,7 +513,7 @@ namespace StorageHealthMonitor
 
                 var buffer = new byte[1 << 20];
                 var times = new List<float>();              // per-request latency, for the slow-window pass
-                var times64 = new List<long>();             // the offset each of those was for
+                var timedOffsets = new List<long>();        // the offset each of those was for
                 var damaged = new List<ByteRange>();
 
                 var clock = Stopwatch.StartNew();
@@ -534,7 +534,7 @@ namespace StorageHealthMonitor
                             // Only successful reads are timed. A failed request is not timed, so
                             // its offset never enters the slow-area pass.
                             times.Add((float)((clock.ElapsedTicks - before) * 1000.0 / Stopwatch.Frequency));
-                            times64.Add(pos);
+                            timedOffsets.Add(pos);
                         }
                         catch (RescueReadException ex)
                         {
@@ -549,7 +549,7 @@ namespace StorageHealthMonitor
 
                         // Progress is reported only when the count of timed reads is a multiple of
                         // 32, to limit lock traffic.
-                        if (times64.Count % 32 == 0)
+                        if (timedOffsets.Count % 32 == 0)
                             Set(2, "Reading " + what, Fmt.Capacity(Math.Min(done, todo)) + " of " + Fmt.Capacity(todo)
                                 + (clock.Elapsed.TotalSeconds > 1
                                     ? ", " + Fmt.Capacity(done / clock.Elapsed.TotalSeconds) + "/s" : "")
@@ -591,11 +591,11 @@ namespace StorageHealthMonitor
                         var first = clock.ElapsedTicks;
                         // Each suspect is read again as a full MiB. Only an area slow on both
                         // reads counts, so a single stall from other disk activity is ignored.
-                        try { drive.Read(times64[i], buffer, 1 << 20); }
+                        try { drive.Read(timedOffsets[i], buffer, 1 << 20); }
                         catch (RescueReadException) { }
                         if ((clock.ElapsedTicks - first) * 1000.0 / Stopwatch.Frequency <= limit) continue;
                         slowAreas++;
-                        ByteRange.Append(slowRanges, times64[i], 1 << 20);
+                        ByteRange.Append(slowRanges, timedOffsets[i], 1 << 20);
                     }
                 }
 
@@ -640,26 +640,26 @@ namespace StorageHealthMonitor
         /// Every offset here lies within the rounded request, so the per-sector reads stay
         /// sector-aligned.
         /// </summary>
-        long ReadSectors(BlockSource source, long pos, int n, int ss, List<ByteRange> bad)
+        long ReadSectors(BlockSource source, long pos, int n, int sectorSize, List<ByteRange> bad)
         {
             // A failed request is retried one sector at a time; after 64 unreadable sectors in a row the rest of
             // the request is counted as unreadable, so a dead area doesn't hold the test up.
-            var sector = new byte[ss];
+            var sector = new byte[sectorSize];
             long failed = 0;
             int unbroken = 0;
-            for (long p = pos; p < pos + n && !Stop; p += ss)
+            for (long p = pos; p < pos + n && !Stop; p += sectorSize)
             {
                 // Example: a 1 MiB request with 512-byte sectors whose first 64 sectors fail gives
                 // up after 32 KiB and counts the remaining bytes as unreadable without reading
                 // them.
                 if (unbroken >= 64) { failed += (pos + n) - p; ByteRange.Append(bad, p, (pos + n) - p); break; }
-                try { source.Read(p, sector, ss); unbroken = 0; }
+                try { source.Read(p, sector, sectorSize); unbroken = 0; }
                 catch (RescueReadException ex)
                 {
                     if (!ex.IsDamage) throw;
-                    failed += ss;
+                    failed += sectorSize;
                     unbroken++;
-                    ByteRange.Append(bad, p, ss);
+                    ByteRange.Append(bad, p, sectorSize);
                 }
             }
             return failed;

@@ -165,9 +165,9 @@ namespace StorageHealthMonitor {
         // Records start on a 1024-byte boundary.
         for (int o = 0; o + RecordSize <= want; o += 1024) {
           if (buffer[o] != 'F' || buffer[o + 1] != 'I' || buffer[o + 2] != 'L' || buffer[o + 3] != 'E') continue;
-          int size = BitConverter.ToUInt16(buffer, o + 4);
+          int fixupOffset = BitConverter.ToUInt16(buffer, o + 4);
           // An update-sequence offset below 0x30 can't fit a record header.
-          if (size < 0x30) continue;
+          if (fixupOffset < 0x30) continue;
           // The record's own number is stored at offset 44, since its place on the disk no longer
           // tells it.
           long number = BitConverter.ToUInt32(buffer, o + 44);
@@ -226,7 +226,7 @@ namespace StorageHealthMonitor {
         if (length < 16 || offset + length > r.Length) break;
         bool resident = r[offset + 8] == 0;
         int nameLength = r[offset + 9];
-        int flags2 = BitConverter.ToUInt16(r, offset + 12);
+        int attributeFlags = BitConverter.ToUInt16(r, offset + 12);
         if (resident) {
           long contentLength = BitConverter.ToUInt32(r, offset + 16);
           int contentOffset = BitConverter.ToUInt16(r, offset + 20);
@@ -248,8 +248,8 @@ namespace StorageHealthMonitor {
           long startVcn = BitConverter.ToInt64(r, offset + 16);
           int runsOffset = BitConverter.ToUInt16(r, offset + 32);
           e.HasData = true;
-          e.Compressed = (flags2 & 0x0001) != 0;
-          e.Encrypted = (flags2 & 0x4000) != 0;
+          e.Compressed = (attributeFlags & 0x0001) != 0;
+          e.Encrypted = (attributeFlags & 0x4000) != 0;
           if (startVcn == 0) {
             // Only the first piece of the data attribute carries the compression unit and the real
             // size; the unit is capped so 1 << unit stays small.
@@ -480,38 +480,38 @@ namespace StorageHealthMonitor {
     }
 
     private void WriteCompressed(NtfsEntry e, Stream target, Func<bool> cancelled) {
-      int units = 1 << e.CompressionUnit;
-      int unit = units * ClusterSize;
+      int clustersPerUnit = 1 << e.CompressionUnit;
+      int unit = clustersPerUnit * ClusterSize;
       // The cluster of every VCN of the file; -1 marks one that only exists
       // as zeros.
-      List<long> unitStart = new List<long>();
+      List<long> clusters = new List<long>();
       foreach (long[] run in e.Runs.OrderBy(r => r[0])) {
-        while (unitStart.Count < run[0]) unitStart.Add(-1);
+        while (clusters.Count < run[0]) clusters.Add(-1);
         // Only as many clusters as the size needs, plus one unit, are mapped, so a bad run can't
         // fill memory.
-        for (long i = 0; i < run[2] && unitStart.Count < (e.Size + ClusterSize - 1) / ClusterSize + units; i++)
-          unitStart.Add(run[1] < 0 ? -1 : run[1] + i);
+        for (long i = 0; i < run[2] && clusters.Count < (e.Size + ClusterSize - 1) / ClusterSize + clustersPerUnit; i++)
+          clusters.Add(run[1] < 0 ? -1 : run[1] + i);
       }
-      byte[] compressed = new byte[unit], sparse = new byte[unit];
+      byte[] compressed = new byte[unit], output = new byte[unit];
       for (long left = e.Size, k = 0; left > 0 && !cancelled(); k++) {
-        long first = k * units;
+        long first = k * clustersPerUnit;
         int have = 0;
         // A unit's clusters stop at the first sparse one; the rest of the unit is stored
         // compressed in fewer clusters.
-        while (have < units && first + have < unitStart.Count) {
-          if (unitStart[(int)(first + have)] < 0) break;
+        while (have < clustersPerUnit && first + have < clusters.Count) {
+          if (clusters[(int)(first + have)] < 0) break;
           have++;
         }
         int bytes = (int)Math.Min(unit, left);
-        if (have == 0) Array.Clear(sparse, 0, unit);
+        if (have == 0) Array.Clear(output, 0, unit);
         else {
-          for (int i = 0; i < have; i++) disk.Read(unitStart[(int)(first + i)] * ClusterSize, compressed, i * ClusterSize, ClusterSize);
+          for (int i = 0; i < have; i++) disk.Read(clusters[(int)(first + i)] * ClusterSize, compressed, i * ClusterSize, ClusterSize);
           // A unit using fewer clusters than its full size is compressed; a full one is stored as
           // it is.
-          if (have < units) { Array.Clear(sparse, 0, unit); Lznt1.Decompress(compressed, have * ClusterSize, sparse, unit); }
-          else Buffer.BlockCopy(compressed, 0, sparse, 0, unit);
+          if (have < clustersPerUnit) { Array.Clear(output, 0, unit); Lznt1.Decompress(compressed, have * ClusterSize, output, unit); }
+          else Buffer.BlockCopy(compressed, 0, output, 0, unit);
         }
-        target.Write(sparse, 0, bytes);
+        target.Write(output, 0, bytes);
         left -= bytes;
       }
     }

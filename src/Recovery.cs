@@ -103,7 +103,7 @@ namespace StorageHealthMonitor
                 // set under threadGate, so RequestStop sees either a usable handle or zero, never
                 // one half set up.
                 lock (threadGate)
-                    workerThread = Native.OpenThread(1, false, Native.GetCurrentThreadId());   // THREAD_TERMINATE, needed to cancel its reads
+                    workerThread = Native.OpenThread(Native.THREAD_TERMINATE, false, Native.GetCurrentThreadId());   // needed to cancel its reads
                 try
                 {
                     work(this);
@@ -125,7 +125,7 @@ namespace StorageHealthMonitor
                     AppLog.Write(name + " failed: " + ex);
                     lock (Gate)
                         Error = ex is UnauthorizedAccessException ||
-                                (ex is RescueReadException && ((RescueReadException)ex).Code == 5)
+                                (ex is RescueReadException && ((RescueReadException)ex).Code == Native.ERROR_ACCESS_DENIED)
                             ? "Windows refused access. Reading a drive directly needs full access " +
                               "(Allow full access)."
                             : ex.Message;
@@ -407,10 +407,10 @@ namespace StorageHealthMonitor
                 // the byte-by-byte search only has to run to check there aren't more to find.
                 var found = Partitions.FromTable(reader, target);
 
-                var found2 = Partitions.Search(reader, target,
+                var searched = Partitions.Search(reader, target,
                     delegate () { return task.Stop; },
                     (done, total) => task.Progress("Looking for partitions", done, total));
-                foreach (var f in found2)
+                foreach (var f in searched)
                     if (!found.Any(delegate (ScanTarget p) { return Math.Abs(p.Offset - f.Offset) < 4096; }))
                     {
                         f.Title = f.Title.Replace("Found at", "Lost partition at");
