@@ -85,10 +85,10 @@ namespace StorageHealthMonitor {
             // A real handle is opened because the pseudo-handle from GetCurrentThread means "the
             // calling thread" and would be useless to RequestStop on another thread. It is set and
             // cleared under threadGate so CancelSynchronousIo is never handed a closed handle.
-            lock (threadGate) workerThread = Native.OpenThread(1u, false, Native.GetCurrentThreadId()); // THREAD_TERMINATE
+            lock (threadGate) workerThread = Native.OpenThread(Native.THREAD_TERMINATE, false, Native.GetCurrentThreadId());
             // Background mode can only be set on the calling thread. "demoted" records whether it
             // took, so the end call in finally is made only when the begin succeeded.
-            bool demoted = !Urgent && Native.SetThreadPriority(Native.GetCurrentThread(), 65536); // THREAD_MODE_BACKGROUND_BEGIN
+            bool demoted = !Urgent && Native.SetThreadPriority(Native.GetCurrentThread(), Native.ThreadBackgroundBegin);
             try {
                 var problem = Protection.DestinationProblem(Path.GetDirectoryName(Root), folders);
                 if (problem != null) throw new IOException(problem);
@@ -112,7 +112,7 @@ namespace StorageHealthMonitor {
                 }
             } finally {
                 // Normal priority is restored before the log is written.
-                if (demoted) Native.SetThreadPriority(Native.GetCurrentThread(), 131072); // THREAD_MODE_BACKGROUND_END
+                if (demoted) Native.SetThreadPriority(Native.GetCurrentThread(), Native.ThreadBackgroundEnd);
                 WriteLog();
                 lock (threadGate) {
                     if (workerThread != IntPtr.Zero) Native.CloseHandle(workerThread);
@@ -279,7 +279,7 @@ namespace StorageHealthMonitor {
                 // file or path is gone, which is no problem worth listing.
                 if (re.Code == 32 || re.Code == 33) { Problem(e.Source, "In use", "Open in another program, so it couldn't be read now; it's copied next time"); lock (Gate) Status.InUse++; }
                 else if (re.Code == 2 || re.Code == 3) { /* changed or gone since the scan */ }
-                else { Problem(e.Source, "Failed", re.Code == 5 ? "No access" : re.IsDamage ? "Its entry on the drive is damaged, so it can't be opened" : re.Message); lock (Gate) Status.Failed++; }
+                else { Problem(e.Source, "Failed", re.Code == Native.ERROR_ACCESS_DENIED ? "No access" : re.IsDamage ? "Its entry on the drive is damaged, so it can't be opened" : re.Message); lock (Gate) Status.Failed++; }
             } catch (IOException iex) {
                 reader = null;
                 if (made) TryDelete(partial);

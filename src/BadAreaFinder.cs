@@ -65,8 +65,8 @@ namespace StorageHealthMonitor {
                 // to be described, so that whatever is left at the end really lies
                 // outside every partition.
                 var inside = remaining.Where(a =>
-                    (long)a.Lba * sectorSize < offset + size &&
-                    (long)(a.Lba + Math.Max(1L, a.Sectors)) * sectorSize > offset).ToList();
+                    a.Lba * sectorSize < offset + size &&
+                    (a.Lba + Math.Max(1L, a.Sectors)) * sectorSize > offset).ToList();
                 if (inside.Count == 0) continue;
                 remaining = remaining.Except(inside).ToList();
 
@@ -127,19 +127,19 @@ namespace StorageHealthMonitor {
                     foreach (var e in extents) {
                         // An extent is read here as {cluster in the file, cluster on the volume,
                         // length}. A negative volume cluster has no storage.
-                        long m0 = e[1];
-                        if (m0 < 0) continue; // a hole: nothing is stored for it
-                        long m1 = e[1] + e[2];
+                        long extentStart = e[1];
+                        if (extentStart < 0) continue; // a hole: nothing is stored for it
+                        long extentEnd = e[1] + e[2];
                         // The spans that can overlap an extent are those whose end
                         // lies beyond the extent's start.
-                        int first = Array.BinarySearch(ends, m0 + 1);
+                        int first = Array.BinarySearch(ends, extentStart + 1);
                         if (first < 0) first = ~first;
                         // Spans are sorted, so the loop stops at the first span that starts at or
                         // after the extent's end.
-                        for (int v = first; v < spans.Count && spans[v].Start < m1; v++)
+                        for (int v = first; v < spans.Count && spans[v].Start < extentEnd; v++)
                         foreach (var target in spans[v].Targets) {
-                            if (target.NearStart >= m1 || target.NearEnd <= m0) continue;
-                            bool stored = target.Start < m1 && target.End > m0;
+                            if (target.NearStart >= extentEnd || target.NearEnd <= extentStart) continue;
+                            bool stored = target.Start < extentEnd && target.End > extentStart;
                             if (stored) hit.Add(target);
                             // Keep the area's own footprint when it stores data from the
                             // file; otherwise the file is reported under the near area.
@@ -150,7 +150,7 @@ namespace StorageHealthMonitor {
                             // The offset is the file's byte position of the first overlapping
                             // cluster. With extent {10, 100, 5}, Start 102 and a 4096-byte
                             // cluster, it is (10 + 102 - 100) * 4096 = 49152.
-                            long storedFrom = Math.Max(m0, stored ? target.Start : target.NearStart);
+                            long storedFrom = Math.Max(extentStart, stored ? target.Start : target.NearStart);
                             byPath[path] = new AffectedFile {
                                 Path = path, Lba = target.Area.Lba, Source = target.Area.Source,
                                 Kind = target.Area.Kind, Near = !stored,

@@ -51,11 +51,11 @@ namespace StorageHealthMonitor
                 SlackWebhook = config.SlackWebhook, Webhook = config.Webhook,
             };
 
-            byte[] json;
+            byte[] plaintext;
             using (var ms = new MemoryStream())
             {
                 new XmlSerializer(typeof(Package)).Serialize(ms, pkg);
-                json = ms.ToArray();
+                plaintext = ms.ToArray();
             }
 
             // A fresh salt and iv per export mean two exports with the same passphrase yield
@@ -68,7 +68,7 @@ namespace StorageHealthMonitor
             {
                 aes.Key = encKey; aes.IV = iv;
                 aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
-                using (var enc = aes.CreateEncryptor()) cipher = enc.TransformFinalBlock(json, 0, json.Length);
+                using (var enc = aes.CreateEncryptor()) cipher = enc.TransformFinalBlock(plaintext, 0, plaintext.Length);
             }
 
             // Magic goes into the authenticated head, so changing the header also breaks the tag.
@@ -78,7 +78,7 @@ namespace StorageHealthMonitor
 
             File.WriteAllBytes(path, Concat(head, tag));
             // Clears the serialized plaintext; the cipher and file are unaffected.
-            Array.Clear(json, 0, json.Length);
+            Array.Clear(plaintext, 0, plaintext.Length);
         }
 
         // Throws CryptographicException on a bad passphrase or tampered file.
@@ -114,19 +114,19 @@ namespace StorageHealthMonitor
             for (int i = 0; i < 32; i++) diff |= expected[i] ^ tag[i];
             if (diff != 0) throw new CryptographicException("Wrong passphrase, or the file has been changed.");
 
-            byte[] json;
+            byte[] plaintext;
             using (var aes = Aes.Create())
             {
                 aes.Key = encKey; aes.IV = iv;
                 aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
-                using (var dec = aes.CreateDecryptor()) json = dec.TransformFinalBlock(cipher, 0, cipher.Length);
+                using (var dec = aes.CreateDecryptor()) plaintext = dec.TransformFinalBlock(cipher, 0, cipher.Length);
             }
-            using (var ms = new MemoryStream(json))
+            using (var ms = new MemoryStream(plaintext))
             {
                 var pkg = (Package)new XmlSerializer(typeof(Package)).Deserialize(ms);
                 // The plaintext buffer is wiped once deserialized; the secrets now live only in
                 // the package strings.
-                Array.Clear(json, 0, json.Length);
+                Array.Clear(plaintext, 0, plaintext.Length);
 
                 // Restore the carried secrets into the in-memory config.
                 pkg.Alerts.SmtpPassword = pkg.SmtpPassword;

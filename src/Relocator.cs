@@ -215,7 +215,7 @@ namespace StorageHealthMonitor
                 if (x.Code == 32 || x.Code == 33)  // open in another program
                     return Left(r, "It's open in another program; it's moved later");
                 r.Status = "failed";
-                r.Detail = x.Code == 5 ? "No permission to read it" : x.Message;
+                r.Detail = x.Code == Native.ERROR_ACCESS_DENIED ? "No permission to read it" : x.Message;
                 return r;
             }
             catch (UnauthorizedAccessException)
@@ -305,23 +305,23 @@ namespace StorageHealthMonitor
                 return false;
             // This is the cluster size in bytes; for example, 8 sectors per cluster times 512
             // bytes gives 4096.
-            long view = (long)spc * bps;
+            long clusterSize = (long)spc * bps;
             long partition = extents[0][1];
 
-            List<long[]> ex;
+            List<long[]> fileExtents;
             using (SafeFileHandle h = Native.OpenAttributes(RescueJob.LongPath(path)))
             {
                 if (h.IsInvalid) return false;
-                ex = Native.GetExtents(h);
+                fileExtents = Native.GetExtents(h);
             }
-            foreach (long[] e in ex)
+            foreach (long[] e in fileExtents)
             {
                 // A negative start cluster marks a run with no disk location, which is skipped.
                 if (e[1] < 0) continue;
                 // The disk byte offset is the partition start plus the cluster number times the
                 // cluster size.
-                long lo = partition + e[1] * view;
-                long hi = lo + e[2] * view;
+                long lo = partition + e[1] * clusterSize;
+                long hi = lo + e[2] * clusterSize;
                 foreach (BadArea b in areas)
                 {
                     long blo = b.Lba * sectorSize;

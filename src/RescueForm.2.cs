@@ -760,11 +760,11 @@ namespace StorageHealthMonitor
             btnSnapCopy = new FluentButton("Copy from this snapshot", ButtonKind.Primary, "\uE777") { Enabled = false }; btnSnapCopy.Click += delegate { StartSnapshotCopy(); };
             btnSnapStop = new FluentButton("Stop", ButtonKind.Secondary, "") { Enabled = false }; btnSnapStop.Click += delegate { if (snapJob != null) { snapJob.RequestStop(); lblSnapPhase.Text = "Stopping..."; } };
             var openDest = new FluentButton("Open destination", ButtonKind.Secondary, "\uE8B7"); openDest.Click += delegate { Shell.OpenFolder(tbSnapDest.Text); };
-            var adminRow = new FluentButton("Allow full access", ButtonKind.Secondary, "") { Shield = true, Visible = !elevated };
-            adminRow.Click += delegate { if (RestartElevatedRequested != null) RestartElevatedRequested(this, EventArgs.Empty); };
+            var admin = new FluentButton("Allow full access", ButtonKind.Secondary, "") { Shield = true, Visible = !elevated };
+            admin.Click += delegate { if (RestartElevatedRequested != null) RestartElevatedRequested(this, EventArgs.Empty); };
             var close = new FluentButton("Close", ButtonKind.Secondary, "") { Margin = new Padding(S(24), 0, 0, 0) };
             close.Click += delegate { Close(); };
-            buttons.Controls.AddRange(new Control[] { btnSnapCopy, btnSnapStop, openDest, adminRow, close });
+            buttons.Controls.AddRange(new Control[] { btnSnapCopy, btnSnapStop, openDest, admin, close });
             grid.Controls.Add(buttons, 0, 4);
 
             snapTimer = new System.Windows.Forms.Timer { Interval = 300 };

@@ -674,8 +674,8 @@ namespace StorageHealthMonitor
                 var d = Drive;
                 // Opens the dialog at the drive's first lettered volume, so the folder is picked
                 // on the drive being rescued.
-                var letter = d == null ? null : d.Volumes.FirstOrDefault(v => v.Letter.Length > 0);
-                if (letter != null) dialog.SelectedPath = letter.Letter + ":\\";
+                var volume = d == null ? null : d.Volumes.FirstOrDefault(v => v.Letter.Length > 0);
+                if (volume != null) dialog.SelectedPath = volume.Letter + ":\\";
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 AddSource(dialog.SelectedPath, dialog.SelectedPath);
             }

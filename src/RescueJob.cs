@@ -294,7 +294,7 @@ namespace StorageHealthMonitor
                     lock (Gate) Status.Skipped++;
                     return "Skipped";
                 }
-                string reason = ex.Code == 5 ? "No access (try running as administrator)"
+                string reason = ex.Code == Native.ERROR_ACCESS_DENIED ? "No access (try running as administrator)"
                               : ex.Code == 32 || ex.Code == 33 ? "In use by Windows or another program"
                               : ex.Code == 2 || ex.Code == 3 ? "No longer exists"
                               : ex.IsDamage ? "The file's entry on the drive is damaged, so it can't be opened"
