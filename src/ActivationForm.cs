@@ -198,7 +198,7 @@ namespace StorageHealthMonitor
                                    + ". You'll get a license file to import here.",
                             Font = Ui.Body, ForeColor = Ui.Text, BackColor = Color.White,
                             Margin = new Padding(0, 0, 0, Ui.S(10)) });
-            var lock1 = Add(new FlowLayoutPanel { BackColor = Color.White, Width = Ui.S(588), Height = Ui.S(40),
+            var offlineRow = Add(new FlowLayoutPanel { BackColor = Color.White, Width = Ui.S(588), Height = Ui.S(40),
                                                   WrapContents = false, Margin = new Padding(0) });
             var copyId = new FluentButton("Copy computer ID", ButtonKind.Secondary, "\uE8C8");
             copyId.Click += (s, e) =>
@@ -208,7 +208,7 @@ namespace StorageHealthMonitor
             };
             var import = new FluentButton("Import license file", ButtonKind.Secondary, "\uE896");
             import.Click += (s, e) => ImportFile();
-            lock1.Controls.AddRange(new Control[] { copyId, import });
+            offlineRow.Controls.AddRange(new Control[] { copyId, import });
 
             body.ResumeLayout(true);
             // The remove button is hidden whenever Policy.Applies, even if a license is present,

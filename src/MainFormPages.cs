@@ -238,7 +238,7 @@ namespace StorageHealthMonitor
             tileLicense.Value = lic == null ? "Not activated" : trial ? "Free trial: " + DaysLeftText(lic) : lic.Edition + " edition, " + lic.Customer;
             tileLicense.Link = trial ? "Buy" : "Details";
             foreach (GlanceTile t in new[] { tileEmail, tileAccess, tileStartup, tileLicense }) t.Invalidate();
-            hero.Refresh2();
+            hero.RefreshLayout();
             UpdateProtectBar();
             UpdateTrialBar();
             LayoutOverview();
@@ -594,7 +594,7 @@ namespace StorageHealthMonitor
 
             // Dock order is reversed: the last added panel is docked first (outermost).
             page.Controls.Add(sensors);
-            page.Controls.Add(Spacer2(S(14), DockStyle.Bottom));
+            page.Controls.Add(Spacer(S(14), DockStyle.Bottom));
             page.Controls.Add(fans);
             page.Controls.Add(Spacer(S(14)));
             page.Controls.Add(top);
@@ -605,7 +605,7 @@ namespace StorageHealthMonitor
             return page;
         }
 
-        private static Panel Spacer2(int height, DockStyle dock)
+        private static Panel Spacer(int height, DockStyle dock)
         {
             return new Panel { Dock = dock, Height = height, BackColor = Color.Transparent };
         }
@@ -1056,9 +1056,9 @@ namespace StorageHealthMonitor
             logEntries = ActivityLog.Load();
             FillLog();
             // The badge counts alerts from the last 24 hours at warning level or higher.
-            int critical = logEntries.Count(e => e.Category == "Alert" && e.Level >= Level.Warning && (DateTime.Now - e.Time).TotalHours < 24);
+            int recentAlerts = logEntries.Count(e => e.Category == "Alert" && e.Level >= Level.Warning && (DateTime.Now - e.Time).TotalHours < 24);
             NavItem item = nav.Items.First(i => i.Key == "log");
-            item.Badge = critical;
+            item.Badge = recentAlerts;
             item.BadgeLevel = logEntries.Any(e => e.Category == "Alert" && e.Level == Level.Critical && (DateTime.Now - e.Time).TotalHours < 24) ? Level.Critical : Level.Warning;
             nav.Invalidate();
             activity.Entries = logEntries.AsEnumerable().Reverse().Take(5).ToList();

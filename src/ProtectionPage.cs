@@ -122,7 +122,7 @@ namespace StorageHealthMonitor
             };
             whenCard.Add(new Label { Font = Ui.Caption, ForeColor = Ui.Secondary, BackColor = Color.White, UseMnemonic = false,
                 Text = "Files you delete stay in the copy. When a file changes, the copy it replaces is kept for "
-                    + 30 + " days, in Previous versions. A file that can't be read in full never "
+                    + BackupJob.KeepVersionsDays + " days, in Previous versions. A file that can't be read in full never "
                     + "replaces a good copy." });
 
             // Files on failing areas.
@@ -420,7 +420,7 @@ namespace StorageHealthMonitor
             var moved = all.Where(f => f.Moved == "moved").ToList();
             var copyable = all.Where(f => f.Moved != "moved").ToList();
 
-            int list = copyable.Count(f => !f.Near);
+            int onDamaged = copyable.Count(f => !f.Near);
             int near = copyable.Count(f => f.Near);
             int protectedCount = copyable.Count(f => f.Status == "copied" || f.Status == "damaged");
             int atRisk = service.PendingAtRisk;
@@ -429,11 +429,11 @@ namespace StorageHealthMonitor
                 ? "None of your files is on a known damaged area. Keepwell learns where the trouble is from Windows' disk errors, the "
                     + "drives' own error logs and drive tests, and finds the files there by itself."
                 : (copyable.Count == 0 ? ""
-                       : (list > 0 ? Protection.Plural(list, "file sits", "files sit") + " on damaged or hard-to-read areas"
+                       : (onDamaged > 0 ? Protection.Plural(onDamaged, "file sits", "files sit") + " on damaged or hard-to-read areas"
                             + (near > 0 ? ", and " + Protection.Plural(near, "is", "are") + " right next to them" : "")
                             : Protection.Plural(near, "file is", "files are") + " right next to damaged areas")
                    + ". Damage tends to spread, so they're copied to safety while they can still be read"
-                   + (settings.MoveFilesAtRisk && list > 0 ? ", and moved to healthy parts of the drive." : ".")
+                   + (settings.MoveFilesAtRisk && onDamaged > 0 ? ", and moved to healthy parts of the drive." : ".")
                    + (protectedCount > 0 ? " " + Protection.Plural(protectedCount, "is", "are") + " copied." : "") + " ")
                    + (moved.Count > 0 ? Protection.Plural(moved.Count, "file was", "files were")
                         + " moved off damaged areas to healthy parts of the drive." : "");
@@ -535,8 +535,8 @@ namespace StorageHealthMonitor
                     // picker without choosing, nothing starts.
                     if (settings.BackupFolder.Length == 0) ChooseWhere();
                     if (settings.BackupFolder.Length == 0) return;
-                    string e2 = service.CopyAtRisk();
-                    if (e2 != null) MessageBox.Show(this, e2, "File protection", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    string riskErr = service.CopyAtRisk();
+                    if (riskErr != null) MessageBox.Show(this, riskErr, "File protection", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     body.ScrollControlIntoView(riskCard);
                     break;
             }

@@ -87,7 +87,7 @@ public class Segmented : Control, IHeightForWidth {
 		var g = e.Graphics;
 		g.Clear(Ui.ParentBack(this));
 		g.SmoothingMode = SmoothingMode.AntiAlias;
-		int text = TextWidth(Width);
+		int textW = TextWidth(Width);
 		for (int i = 0; i < options.Count; ++i) {
 			var o = options[i];
 			var r = Box(i, Width);
@@ -104,8 +104,8 @@ public class Segmented : Control, IHeightForWidth {
 			if (chosen && Focused && ShowFocusCues)
 				Ui.DrawRound(g, new RectangleF(card.X + 2.5f, 3, card.Width - 5, Height - 6.5f), Ui.S(4), Ui.Text, 1f);
 
-			int titleH = Ui.TextHeight(o.Title, Ui.BodyStrong, text);
-			int notesH = Ui.TextHeight(o.Note, Ui.Caption, text);
+			int titleH = Ui.TextHeight(o.Title, Ui.BodyStrong, textW);
+			int notesH = Ui.TextHeight(o.Note, Ui.Caption, textW);
 			// Each card centres its own title and note block within the shared height.
 			int top = (Height - titleH - (notesH > 0 ? Ui.S(1) + notesH : 0)) / 2;
 
@@ -121,9 +121,9 @@ public class Segmented : Control, IHeightForWidth {
 			}
 
 			int left = (int)r.X + TextLeft;
-			Ui.DrawText(g, o.Title, Ui.BodyStrong, new Rectangle(left, top, text, titleH),
+			Ui.DrawText(g, o.Title, Ui.BodyStrong, new Rectangle(left, top, textW, titleH),
 				live || chosen ? Ui.Text : Ui.Disabled, TextFormatFlags.WordBreak);
-			if (notesH > 0) Ui.DrawText(g, o.Note, Ui.Caption, new Rectangle(left, top + titleH + Ui.S(1), text, notesH),
+			if (notesH > 0) Ui.DrawText(g, o.Note, Ui.Caption, new Rectangle(left, top + titleH + Ui.S(1), textW, notesH),
 				live || chosen ? Ui.Secondary : Ui.Disabled, TextFormatFlags.WordBreak);
 		}
 	}

@@ -154,11 +154,11 @@ namespace StorageHealthMonitor
             // otherwise the Next button.
             var focus = body.Controls.OfType<FluentTextBox>().FirstOrDefault(t => !t.ReadOnly && t.Text.Length == 0)
                 ?? body.Controls.OfType<FluentTextBox>().FirstOrDefault(t => !t.ReadOnly);
-            Control c0 = (focus == null ? (Control)btnNext : focus.Box);
+            Control toFocus = (focus == null ? (Control)btnNext : focus.Box);
             // Once the handle exists, focus is set after the new controls are laid out. Before
             // that, ActiveControl is honoured when the form is shown.
-            if (IsHandleCreated) BeginInvoke(new Action(() => { if (!c0.IsDisposed && c0.Visible) c0.Focus(); }));
-            else ActiveControl = c0;
+            if (IsHandleCreated) BeginInvoke(new Action(() => { if (!toFocus.IsDisposed && toFocus.Visible) toFocus.Focus(); }));
+            else ActiveControl = toFocus;
         }
 
         // Controls are built off-screen and only parented when the page is put on screen, so every control takes
@@ -193,8 +193,7 @@ namespace StorageHealthMonitor
                 Text = label, Font = Ui.Body, ForeColor = Ui.Text, BackColor = Color.White,
                 UseMnemonic = false, Margin = new Padding(0, 0, 0, Ui.S(6))
             });
-            var t = Add(new FluentTextBox { Text = value, UseSystemPasswordChar = secret, MaxWidth = Ui.S(440), Margin = new Padding(0, 0, 0, Ui.S(14)) });
-            return t;
+            return Add(new FluentTextBox { Text = value, UseSystemPasswordChar = secret, MaxWidth = Ui.S(440), Margin = new Padding(0, 0, 0, Ui.S(14)) });
         }
 
         FluentTextBox KeyField(string label, string value)
@@ -611,12 +610,12 @@ namespace StorageHealthMonitor
             {
                 // If the app is already elevated, the full-access card says so and shows no
                 // shield.
-                bool started = Collector.IsElevated();
+                bool elevated = Collector.IsElevated();
                 cStartup = Choice("Start with Windows", "Keep watching the drives from the moment you sign in. Recommended.", true, true);
-                cFull = Choice("Full access to drive health data", started ? "Already on: every check runs."
+                cFull = Choice("Full access to drive health data", elevated ? "Already on: every check runs."
                     : "Reads SATA health data, error counters, BitLocker status and fan sensors. Windows asks you once; after that it starts with full access without asking. Recommended.",
                     true, true);
-                cFull.ShowShield = !started;
+                cFull.ShowShield = !elevated;
                 // The shield on Start shows that Windows will ask for permission. It is shown only
                 // when full access is ticked and the app is not elevated yet.
                 cFull.CheckedChanged += (s, e) => btnNext.Shield = cFull.Checked && !Collector.IsElevated();

@@ -7,7 +7,7 @@ namespace StorageHealthMonitor
 {
     // The overview's headline card: a large status icon in the level's colours, the headline,
     // what it means, a small line about the last check, and up to two buttons. The owner sets
-    // the fields and the buttons, then calls Refresh2.
+    // the fields and the buttons, then calls RefreshLayout.
     public class StatusHero : Control, IHeightForWidth
     {
         public Level Level = Level.Good;
@@ -63,7 +63,7 @@ namespace StorageHealthMonitor
         protected override void OnLayout(LayoutEventArgs levent) { Arrange(Width, true); base.OnLayout(levent); }
 
         /// <summary>Lays the buttons out again and repaints, after the fields have changed.</summary>
-        public void Refresh2()
+        public void RefreshLayout()
         {
             PerformLayout();
             Invalidate();

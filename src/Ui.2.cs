@@ -190,7 +190,7 @@ namespace StorageHealthMonitor
         /// Tabs are laid out left to right at their text width plus 24 px padding and a 4 px gap,
         /// with no wrapping or clipping to the control width.
         /// </summary>
-        List<Rectangle> Bounds2()
+        List<Rectangle> TabBounds()
         {
             var list = new List<Rectangle>();
             int x = 0;
@@ -203,7 +203,7 @@ namespace StorageHealthMonitor
             var g = e.Graphics;
             g.Clear(Ui.ParentBack(this));
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            var tabs = Bounds2();
+            var tabs = TabBounds();
             for (int i = 0; i < Tabs.Count; i++)
             {
                 Rectangle r = tabs[i];
@@ -221,7 +221,7 @@ namespace StorageHealthMonitor
             }
         }
 
-        int HitTest(Point p) { var tabs = Bounds2(); for (int i = 0; i < tabs.Count; i++) if (tabs[i].Contains(p)) return i; return -1; }
+        int HitTest(Point p) { var tabs = TabBounds(); for (int i = 0; i < tabs.Count; i++) if (tabs[i].Contains(p)) return i; return -1; }
         protected override void OnMouseMove(MouseEventArgs e) { int h = HitTest(e.Location); if (h != hot) { hot = h; Cursor = h >= 0 ? Cursors.Hand : Cursors.Default; Invalidate(); } base.OnMouseMove(e); }
         protected override void OnMouseLeave(EventArgs e) { hot = -1; Invalidate(); base.OnMouseLeave(e); }
         /// <summary>
