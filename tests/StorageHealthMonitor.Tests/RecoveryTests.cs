@@ -11,7 +11,7 @@ using StorageHealthMonitor;
 using Xunit;
 
 // Issue 6: a recovery scan of a disk image finds and saves deleted and lost files. The scans run the
-// way the rescue window runs them (RescueForm.2.cs: a ScanTarget for the image, a ScanSession, each
+// way the rescue window runs them (RescueFormViews.cs: a ScanTarget for the image, a ScanSession, each
 // step on the RecoveryTask's own thread), reading the image through BlockSource and the kernel32
 // stand-in.
 public class RecoveryTests
