@@ -55,7 +55,7 @@ namespace StorageHealthMonitor
                 if (badge != Color.Empty)
                 {
                     // A large dot, so it still reads at 16 pixels, ringed in white to stand off the tile.
-                    using (var b2 = new SolidBrush(badge)) g.FillEllipse(b2, 17f, 17f, 14f, 14f);
+                    using (var dot = new SolidBrush(badge)) g.FillEllipse(dot, 17f, 17f, 14f, 14f);
                     using (var ring = new Pen(Color.White, 2f)) g.DrawEllipse(ring, 17f, 17f, 14f, 14f);
                 }
             }

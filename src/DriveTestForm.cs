@@ -228,12 +228,12 @@ namespace StorageHealthMonitor
             cards[2] = Add(new StepCard(3, "Write test", "Writes to the drive", true, unavailable, writeAllowed ? Ui.Secondary : Theme.Fg(Level.Warning)));
             writeTest = cards[2].Add(new Segmented { AccessibleName = "Write test" });
 
-            var bar2 = cards[2].Add(new FlowLayoutPanel { WrapContents = false, BackColor = Color.White, Width = Ui.S(600), Height = Ui.S(32) });
+            var writeRow = cards[2].Add(new FlowLayoutPanel { WrapContents = false, BackColor = Color.White, Width = Ui.S(600), Height = Ui.S(32) });
             cbVolume = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.S(320) };
             foreach (var v in free)
                 cbVolume.Items.Add(new VolumeChoice { Volume = v });
-            bar2.Controls.AddRange(new Control[] { new Label { Text = "Write to:", AutoSize = true, BackColor = Color.White, Margin = new Padding(0, Ui.S(6), Ui.S(8), 0) }, cbVolume });
-            if (!writeAllowed) { bar2.Tag = "hidden"; bar2.Visible = false; }
+            writeRow.Controls.AddRange(new Control[] { new Label { Text = "Write to:", AutoSize = true, BackColor = Color.White, Margin = new Padding(0, Ui.S(6), Ui.S(8), 0) }, cbVolume });
+            if (!writeAllowed) { writeRow.Tag = "hidden"; writeRow.Visible = false; }
             cbVolume.SelectedIndexChanged += (s, e) => FillSizes();
             // Selecting the first volume fills the sizes through the handler. With no volumes,
             // they are filled directly, so the write selector still gets its options.

@@ -15,14 +15,14 @@ namespace StorageHealthMonitor
         public static List<ScanTarget> FromTable(SectorReader disk, ScanTarget target)
         {
             List<ScanTarget> found = new List<ScanTarget>();
-            byte[] s = new byte[512];
-            disk.Read(0, s, 0, 512);
-            if (FileSystemOf(s).Length > 0) { found.Add(Make(disk, target, "Volume", 0, disk.Length)); return found; }
-            if (s[510] != 0x55 || s[511] != 0xAA) return found;
+            byte[] bootRecord = new byte[512];
+            disk.Read(0, bootRecord, 0, 512);
+            if (FileSystemOf(bootRecord).Length > 0) { found.Add(Make(disk, target, "Volume", 0, disk.Length)); return found; }
+            if (bootRecord[510] != 0x55 || bootRecord[511] != 0xAA) return found;
             for (int i = 0; i < 4; i++)
             {
                 // A protective entry of type EE stands for the whole disk: the real table is the GPT.
-                if (s[446 + 16 * i + 4] == 0xEE) { Gpt(disk, target, found); return found; }
+                if (bootRecord[446 + 16 * i + 4] == 0xEE) { Gpt(disk, target, found); return found; }
             }
             // Logical partitions sit in a chain of boot records inside the extended partition; the
             // start of each one is counted from its own record, the link to the next from the
@@ -34,8 +34,8 @@ namespace StorageHealthMonitor
                 for (int i = 0; i < 4; i++)
                 {
                     int e = 446 + 16 * i;
-                    byte type = s[e + 4];
-                    long start = BitConverter.ToUInt32(s, e + 8), count = BitConverter.ToUInt32(s, e + 12);
+                    byte type = bootRecord[e + 4];
+                    long start = BitConverter.ToUInt32(bootRecord, e + 8), count = BitConverter.ToUInt32(bootRecord, e + 12);
                     if (type == 0 || count == 0) continue;
                     if (type == 0x05 || type == 0x0F || type == 0x85) next = at == 0 ? start : extended + start;
                     else found.Add(Make(disk, target, "Partition " + (found.Count + 1), (at + start) * 512, count * 512));
@@ -43,8 +43,8 @@ namespace StorageHealthMonitor
                 if (next < 0) break;
                 if (extended == 0) extended = next;
                 at = next;
-                disk.Read(at * 512, s, 0, 512);
-                if (s[510] != 0x55 || s[511] != 0xAA) break;
+                disk.Read(at * 512, bootRecord, 0, 512);
+                if (bootRecord[510] != 0x55 || bootRecord[511] != 0xAA) break;
             }
             return found;
         }
