@@ -347,7 +347,7 @@ namespace StorageHealthMonitor
                 if (!cfg.SmtpTls && cfg.SmtpUser.Length > 0) return "refusing to send the mail password without encryption; turn on TLS";
 
                 string[] recipients = cfg.To.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries)
-                    .Select(x => x.Trim()).Where(x => x.Length > 0).ToList().ToArray();
+                    .Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
                 if (recipients.Length == 0) return "no recipient set";
 
                 Net.UseModernTls();

@@ -213,15 +213,15 @@ namespace StorageHealthMonitor
             // starting a slower search for it.
             if (session.Target.WholeDevice)
             {
-                var lost = Partitions.FromTable(session.Reader, session.Target);
+                var listed = Partitions.FromTable(session.Reader, session.Target);
                 lock (task.Gate)
-                    task.Partitions.AddRange(lost);
+                    task.Partitions.AddRange(listed);
 
-                var direct = lost.Where(delegate (ScanTarget p)
+                var direct = listed.Where(delegate (ScanTarget p)
                 {
                     return p.FileSystem == "NTFS";
                 }).ToList();
-                int encrypted = lost.Count(delegate (ScanTarget p) { return p.FileSystem == "BitLocker"; });
+                int encrypted = listed.Count(delegate (ScanTarget p) { return p.FileSystem == "BitLocker"; });
                 string whyNot = encrypted == 1
                     ? " One partition is encrypted with BitLocker: scan its drive letter instead " +
                       "(unlock it first if Windows asks)."
@@ -231,7 +231,7 @@ namespace StorageHealthMonitor
                         : "";
 
                 if (direct.Count == 0)
-                    throw new InvalidDataException((lost.Count == 0
+                    throw new InvalidDataException((listed.Count == 0
                         ? "No partition table was found. Search for lost partitions, or use Deep scan."
                         : "None of its partitions is an NTFS file system that can be read directly. " +
                           "Its partitions were added to the list; search for lost partitions, or " +
@@ -239,7 +239,7 @@ namespace StorageHealthMonitor
                 // Only one readable NTFS partition and no BitLocker partition lets the scan go on
                 // by itself; anything else is left for the user to choose.
                 if (direct.Count > 1 || encrypted > 0)
-                    throw new InvalidDataException("It has " + lost.Count + " partitions, which were " +
+                    throw new InvalidDataException("It has " + listed.Count + " partitions, which were " +
                         "added to the list: pick the one to scan." + whyNot);
 
                 session.Root  = session.Reader;

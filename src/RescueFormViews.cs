@@ -416,7 +416,7 @@ namespace StorageHealthMonitor
                         risk = Level.Critical;
                     }
                     else if (info != null && !info.IsReady) { message = "Drive " + root + " isn't ready."; risk = Level.Critical; }
-                    else { message = (info == null ? "Network folder." : root + " " + (info.VolumeLabel.Length > 0 ? "\"" + info.VolumeLabel + "\" " : "") + "(" + info.DriveFormat + ", " + Fmt.Capacity(info.AvailableFreeSpace) + " free).") + ""; findDestOk = true; }
+                    else { message = (info == null ? "Network folder." : root + " " + (info.VolumeLabel.Length > 0 ? "\"" + info.VolumeLabel + "\" " : "") + "(" + info.DriveFormat + ", " + Fmt.Capacity(info.AvailableFreeSpace) + " free)."); findDestOk = true; }
                 }
             }
             catch (Exception ex) { message = "That folder can't be used: " + ex.Message; risk = Level.Critical; }
