@@ -10,7 +10,7 @@ using System.Threading;
 using StorageHealthMonitor;
 using Xunit;
 
-// Issue 6: a recovery scan of a disk image finds and saves deleted and lost files. The scans run the
+// A recovery scan of a disk image finds and saves deleted and lost files. The scans run the
 // way the rescue window runs them (RescueFormViews.cs: a ScanTarget for the image, a ScanSession, each
 // step on the RecoveryTask's own thread), reading the image through BlockSource and the kernel32
 // stand-in.
