@@ -400,7 +400,7 @@ namespace StorageHealthMonitor
             base.OnHandleCreated(e);
             // Lets the show message through the message filter, so a second instance running at a
             // different integrity level can still bring this window to the front.
-            Native.ChangeWindowMessageFilterEx(Handle, ShowMessage, Native.MSGFLT_ALLOW, IntPtr.Zero);
+            Native.ChangeWindowMessageFilterEx(Handle, ShowMessage, Native.AllowMessage, IntPtr.Zero);
             Ui.StyleTitleBar(this);
         }
 

@@ -47,7 +47,6 @@ namespace StorageHealthMonitor
         public const int ThreadBackgroundBegin = 0x10000;
         public const int ThreadBackgroundEnd = 0x20000;
         public const int AllowMessage = 1;
-        public const int MSGFLT_ALLOW = 1;
         public const int WM_SYSCOMMAND = 0x0112;
         public const int SC_CLOSE = 0xF060;
         public const uint THREAD_TERMINATE = 0x0001u;
